@@ -1,0 +1,59 @@
+namespace DalsaBex.Service;
+
+public class ServiceConfig
+{
+    public string PastaBackup { get; set; }
+        = "C:\\VallaZa\\Backup";
+
+    public string CaminhoBancoDados { get; set; }
+        = "C:\\VallaZa\\WS_DataBase\\MySQL\\data\\workshop_db";
+
+    public int IntervaloHorasBanco { get; set; } = 6;
+
+    public bool GerarBackupBancoNesteComputador { get; set; }
+
+    public bool BackupBancoAutomatico { get; set; }
+
+    public DateTime? UltimoBackupBancoEm { get; set; }
+
+    public string CaminhoXmlNfe { get; set; }
+        = "C:\\VallaZa\\Arquivos NFe";
+
+    public int IntervaloHorasXml { get; set; } = 6;
+
+    public bool GerarBackupXmlNesteComputador { get; set; }
+
+    public bool BackupXmlAutomatico { get; set; }
+
+    public bool ProcurarXmlSubpastas { get; set; } = true;
+
+    public bool IncluirNFe { get; set; } = true;
+
+    public bool IncluirNFCe { get; set; } = true;
+
+    public DateTime? UltimoBackupXmlEm { get; set; }
+
+    public static ServiceConfig CriarPadrao()
+    {
+        return new ServiceConfig();
+    }
+
+    public void Normalizar()
+    {
+        if (string.IsNullOrWhiteSpace(PastaBackup))
+            PastaBackup = "C:\\VallaZa\\Backup";
+
+        if (string.IsNullOrWhiteSpace(CaminhoBancoDados))
+            CaminhoBancoDados =
+                "C:\\VallaZa\\WS_DataBase\\MySQL\\data\\workshop_db";
+
+        if (string.IsNullOrWhiteSpace(CaminhoXmlNfe))
+            CaminhoXmlNfe = "C:\\VallaZa\\Arquivos NFe";
+
+        IntervaloHorasBanco =
+            Math.Clamp(IntervaloHorasBanco, 1, 168);
+
+        IntervaloHorasXml =
+            Math.Clamp(IntervaloHorasXml, 1, 168);
+    }
+}
