@@ -29,10 +29,10 @@ public class BackupRepository
 
         try
         {
-            await using var conexao = new SqliteConnection(ObterConnectionString());
+            using var conexao = new SqliteConnection(ObterConnectionString());
             await conexao.OpenAsync();
 
-            await using var comando = new SqliteCommand(
+            using var comando = new SqliteCommand(
                 """
                 SELECT Razao, Cnpj
                 FROM EmpresaAtual
@@ -41,7 +41,7 @@ public class BackupRepository
                 """,
                 conexao);
 
-            await using var leitor = await comando.ExecuteReaderAsync();
+            using var leitor = await comando.ExecuteReaderAsync();
 
             if (!await leitor.ReadAsync())
             {
@@ -66,10 +66,10 @@ public class BackupRepository
             return null;
         }
 
-        await using var conexao = new SqliteConnection(ObterConnectionString());
+        using var conexao = new SqliteConnection(ObterConnectionString());
         await conexao.OpenAsync();
 
-        await using var comando = new SqliteCommand(
+        using var comando = new SqliteCommand(
             """
             SELECT
                 Id,
@@ -89,7 +89,7 @@ public class BackupRepository
             """,
             conexao);
 
-        await using var leitor = await comando.ExecuteReaderAsync();
+        using var leitor = await comando.ExecuteReaderAsync();
 
         if (!await leitor.ReadAsync())
         {
@@ -108,10 +108,10 @@ public class BackupRepository
             return backups;
         }
 
-        await using var conexao = new SqliteConnection(ObterConnectionString());
+        using var conexao = new SqliteConnection(ObterConnectionString());
         await conexao.OpenAsync();
 
-        await using var comando = new SqliteCommand(
+        using var comando = new SqliteCommand(
             """
             SELECT
                 Id,
@@ -130,7 +130,7 @@ public class BackupRepository
             """,
             conexao);
 
-        await using var leitor = await comando.ExecuteReaderAsync();
+        using var leitor = await comando.ExecuteReaderAsync();
 
         while (await leitor.ReadAsync())
         {
@@ -147,10 +147,10 @@ public class BackupRepository
             return 0;
         }
 
-        await using var conexao = new SqliteConnection(ObterConnectionString());
+        using var conexao = new SqliteConnection(ObterConnectionString());
         await conexao.OpenAsync();
 
-        await using var comando = new SqliteCommand(
+        using var comando = new SqliteCommand(
             """
             SELECT COUNT(*)
             FROM Backups

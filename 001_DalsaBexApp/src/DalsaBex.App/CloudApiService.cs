@@ -14,7 +14,8 @@ public class CloudApiService
     private static readonly string ArquivoCloud = Path.Combine(PastaProgramData, "cloud.json");
 
     private readonly HttpClient _httpClient;
-    private const string ApiUrl = "https://cloud.servico-nuvem.example/api";
+    private const string ApiUrlPadrao = "https://cloud.servico-nuvem.example/api";
+    private static string ApiUrl => LerApiUrl();
 
     public CloudApiService()
     {
@@ -142,9 +143,9 @@ public class CloudApiService
 
                 var tamanhoTotal = resposta.Content.Headers.ContentLength;
 
-                await using var origem = await resposta.Content.ReadAsStreamAsync();
+                using var origem = await resposta.Content.ReadAsStreamAsync();
 
-                await using var destino = new FileStream(
+                using var destino = new FileStream(
                     caminhoDestino,
                     FileMode.Create,
                     FileAccess.Write,
@@ -237,6 +238,17 @@ public class CloudApiService
         }
     }
 
+    private static string LerApiUrl()
+    {
+        if (File.Exists(ArquivoCloud))
+        {
+            var apiUrl = LerPropriedadeJson(ArquivoCloud, "ApiUrl", "apiUrl", "api_url");
+            if (!string.IsNullOrWhiteSpace(apiUrl)) return apiUrl!.TrimEnd('/');
+        }
+
+        return ApiUrlPadrao;
+    }
+
     private static string LerApiKey()
     {
         if (File.Exists(ArquivoCloud))
@@ -318,7 +330,7 @@ public class CloudApiService
 
     public static async Task<string> CalcularSha256Async(string caminhoArquivo)
     {
-        await using var stream = new FileStream(
+        using var stream = new FileStream(
             caminhoArquivo,
             FileMode.Open,
             FileAccess.Read,

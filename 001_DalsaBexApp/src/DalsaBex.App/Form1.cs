@@ -693,7 +693,7 @@ public class Form1 : Form
 
             using var respostaInstalador = await http.GetAsync(urlInstalador, HttpCompletionOption.ResponseHeadersRead);
             respostaInstalador.EnsureSuccessStatusCode();
-            await using (var destino = new FileStream(arquivoInstalador, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var destino = new FileStream(arquivoInstalador, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 await respostaInstalador.Content.CopyToAsync(destino);
             }
@@ -1138,10 +1138,10 @@ public class Form1 : Form
                 return;
             }
 
-            await using var connection = new SqliteConnection($"Data Source={caminhoBanco};Mode=ReadOnly");
+            using var connection = new SqliteConnection($"Data Source={caminhoBanco};Mode=ReadOnly");
             await connection.OpenAsync();
 
-            await using var command = connection.CreateCommand();
+            using var command = connection.CreateCommand();
             command.CommandText = @"
 SELECT
     UltimaTentativaEm,
@@ -1151,7 +1151,7 @@ FROM AutoBackupEstado
 WHERE Tipo = 'BANCO'
 LIMIT 1;";
 
-            await using var reader = await command.ExecuteReaderAsync();
+            using var reader = await command.ExecuteReaderAsync();
 
             if (!await reader.ReadAsync())
             {
@@ -1276,7 +1276,7 @@ LIMIT 1;";
         }
     }
 
-    private async Task ExibirNotificacaoAsync(DalsaBex.Shared.CloudNotification notificacao)
+    private async Task ExibirNotificacaoAsync(CloudNotification notificacao)
     {
         var nivel = (notificacao.Nivel ?? "INFO").Trim().ToUpperInvariant();
         var titulo = string.IsNullOrWhiteSpace(notificacao.Titulo) ? "DalsaBex" : notificacao.Titulo.Trim();
@@ -1431,6 +1431,7 @@ LIMIT 1;";
 
     private void OcultarNaBandeja()
     {
+        ShowInTaskbar = false; // no Mono, mudar ShowInTaskbar depois do Hide recria a janela visível
         Hide();
 
         ShowInTaskbar = false;

@@ -34,7 +34,7 @@ public sealed class OpenCadastroService
 
             using var request = new HttpRequestMessage(
                 HttpMethod.Post,
-               "https://cloud.example/api/cadastro_open.php");
+               $"{LerApiUrl()}/cadastro_open.php");
 
             request.Headers.Add("X-VALLAZA-API-KEY", apiKey);
             request.Headers.Add("X-VALLAZA-CNPJ", OpenConfigService.SomenteDigitos(cfg.Cnpj));
@@ -96,6 +96,25 @@ public sealed class OpenCadastroService
                 Erro = ex.Message
             };
         }
+    }
+
+    private static string LerApiUrl()
+    {
+        if (File.Exists(ArquivoCloud))
+        {
+            using var doc = JsonDocument.Parse(File.ReadAllText(ArquivoCloud));
+
+            foreach (var nome in new[] { "ApiUrl", "apiUrl", "api_url" })
+            {
+                if (doc.RootElement.TryGetProperty(nome, out var v) &&
+                    !string.IsNullOrWhiteSpace(v.GetString()))
+                {
+                    return v.GetString()!.TrimEnd('/');
+                }
+            }
+        }
+
+        return ApiUrl;
     }
 
     private static string LerApiKey()

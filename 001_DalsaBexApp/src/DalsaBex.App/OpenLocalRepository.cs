@@ -20,12 +20,12 @@ public sealed class OpenLocalRepository
 
     public async Task SalvarAsync(OpenConfig config, string statusCloud)
     {
-        await using var cn = new SqliteConnection(
+        using var cn = new SqliteConnection(
             $"Data Source={_arquivoBanco}");
 
         await cn.OpenAsync();
 
-        await using var cmd = cn.CreateCommand();
+        using var cmd = cn.CreateCommand();
 
         cmd.CommandText = """
         CREATE TABLE IF NOT EXISTS OpenEmpresa

@@ -4,8 +4,6 @@ using Npgsql;
 using Microsoft.Data.Sqlite;
 using Microsoft.Data.SqlClient;
 using FirebirdSql.Data.FirebirdClient;
-using DalsaBex.App.Models;
-using DalsaBex.App.Services;
 using MySqlConnector;
 
 namespace DalsaBex.App;

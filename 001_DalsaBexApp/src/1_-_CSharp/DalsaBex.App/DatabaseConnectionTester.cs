@@ -3,7 +3,6 @@ using Npgsql;
 using Microsoft.Data.Sqlite;
 using Microsoft.Data.SqlClient;
 using FirebirdSql.Data.FirebirdClient;
-using DalsaBex.App.Models;
 using MySqlConnector;
 
 namespace DalsaBex.App;
@@ -88,19 +87,19 @@ public static class DatabaseConnectionTester
                     Charset = "UTF8",
                     Pooling = false
                 };
-                await using (var cn = new FbConnection(fb.ToString())) await cn.OpenAsync();
+                using (var cn = new FbConnection(fb.ToString())) await cn.OpenAsync();
                 return;
             case "SQLITE":
                 if (string.IsNullOrWhiteSpace(cfg.ArquivoBanco) || !File.Exists(cfg.ArquivoBanco))
                     throw new FileNotFoundException("Arquivo SQLite não encontrado.", cfg.ArquivoBanco);
-                await using (var cn = new SqliteConnection($"Data Source={cfg.ArquivoBanco};Mode=ReadOnly")) await cn.OpenAsync();
+                using (var cn = new SqliteConnection($"Data Source={cfg.ArquivoBanco};Mode=ReadOnly")) await cn.OpenAsync();
                 return;
             case "ACCESS":
                 if (string.IsNullOrWhiteSpace(cfg.ArquivoBanco) || !File.Exists(cfg.ArquivoBanco))
                     throw new FileNotFoundException("Arquivo Access não encontrado.", cfg.ArquivoBanco);
                 var provider = Path.GetExtension(cfg.ArquivoBanco).Equals(".accdb", StringComparison.OrdinalIgnoreCase)
                     ? "Microsoft.ACE.OLEDB.12.0" : "Microsoft.Jet.OLEDB.4.0";
-                await using (var cn = new OleDbConnection($"Provider={provider};Data Source={cfg.ArquivoBanco};Persist Security Info=False;")) await cn.OpenAsync();
+                using (var cn = new OleDbConnection($"Provider={provider};Data Source={cfg.ArquivoBanco};Persist Security Info=False;")) await cn.OpenAsync();
                 return;
             default:
                 // Sistemas que não usam MySQL, PostgreSQL, SQL Server, Firebird, SQLite ou Access.

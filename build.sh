@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Compila DalsaBex.App e DalsaBex.Service e roda todos os testes.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+bash tests/ambiente.sh
+
+dotnet build 001_DalsaBexApp/DalsaBex.App.csproj -nologo -v q
+dotnet test tests/DalsaBex.App.Tests/DalsaBex.App.Tests.csproj -nologo
