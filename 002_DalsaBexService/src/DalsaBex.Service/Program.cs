@@ -7,7 +7,7 @@ using Microsoft.Extensions.Configuration;
 
 ModeTransitionService.VerificarEAplicar();
 
-var builder = Host.CreateApplicationBuilder(args);
+var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args, ContentRootPath = AppContext.BaseDirectory });
 
 builder.Logging.AddProvider(new FileLoggerProvider());
 
@@ -38,7 +38,7 @@ builder.Services.AddHttpClient<IfoodApiClient>(c => c.Timeout = TimeSpan.FromSec
 builder.Services.AddSingleton<IfoodWorker>();
 builder.Services.AddHttpClient<Food99AuthService>(c => c.Timeout = TimeSpan.FromSeconds(20));
 builder.Services.AddHttpClient<Food99QueueClient>(c => c.Timeout = TimeSpan.FromSeconds(15));
-builder.Services.AddHttpClient<Food99ApiClient>(c => c.Timeout = TimeSpan.FromSeconds(20));
+builder.Services.AddHttpClient<Food99ApiClient>(c => { c.Timeout = TimeSpan.FromSeconds(20); c.BaseAddress = new Uri((builder.Configuration["DalsaBex:Food99ApiUrl"] ?? "https://openapi.99food.com").TrimEnd('/') + "/"); });
 builder.Services.AddSingleton<Food99Worker>();
 builder.Services.AddHttpClient<AtivacaoService>(c => c.Timeout = TimeSpan.FromSeconds(30));
 builder.Services.AddHttpClient<CloudUploadService>(c => c.Timeout = TimeSpan.FromMinutes(30));

@@ -276,7 +276,7 @@ CREATE TABLE IF NOT EXISTS tb_dfe_consultas_pontuais (id INT NOT NULL AUTO_INCRE
         await cmd.ExecuteNonQueryAsync(ct);
     }
 
-    public async Task<(DateTime? Ate, string? Motivo)> GetSyncBlockAsync(string cnpj, CancellationToken ct)
+    public async Task<(DateTime? BloqueadoAte, string? Motivo)> GetSyncBlockAsync(string cnpj, CancellationToken ct)
     {
         await using var cn = await OpenAsync(ct);
         await using var cmd = cn.CreateCommand();
@@ -308,7 +308,7 @@ CREATE TABLE IF NOT EXISTS tb_dfe_consultas_pontuais (id INT NOT NULL AUTO_INCRE
         await cmd.ExecuteNonQueryAsync(ct);
     }
 
-    public async Task<(DateTime? Ate, string? Motivo)> GetSefazBlockAsync(string cnpj, CancellationToken ct)
+    public async Task<(DateTime? BloqueadoAte, string? Motivo)> GetSefazBlockAsync(string cnpj, CancellationToken ct)
     {
         await using var cn = await OpenAsync(ct);
         await using var cmd = cn.CreateCommand();
@@ -436,7 +436,7 @@ LIMIT 1";
                 lk.Parameters.AddWithValue("@r",referencia);
                 await lk.ExecuteNonQueryAsync(ct);
             }
-            return new DFePointQuota(true,usadas+1,20);
+            return new DFePointQuota(true,usadas+1,20,null);
         }
         finally
         {

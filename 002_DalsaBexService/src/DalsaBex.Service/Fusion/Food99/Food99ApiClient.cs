@@ -16,7 +16,7 @@ public sealed class Food99ApiClient
 
     public async Task<Food99OrderResult> GetOrderAsync(string orderId, string token, CancellationToken ct)
     {
-        var url = $"https://openapi.99food.com/v1/order/order/detail?auth_token={Uri.EscapeDataString(token)}&order_id={Uri.EscapeDataString(orderId)}";
+        var url = $"v1/order/order/detail?auth_token={Uri.EscapeDataString(token)}&order_id={Uri.EscapeDataString(orderId)}";
 
         using var resp = await _http.GetAsync(url, ct);
         var body = await resp.Content.ReadAsStringAsync(ct);

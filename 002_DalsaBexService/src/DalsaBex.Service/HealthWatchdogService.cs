@@ -1,0 +1,86 @@
+using DalsaBex.Service.Fusion;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace DalsaBex.Service;
+
+/// <summary>
+/// Grava servico.heartbeat a cada 30 segundos (o App avisa quando ele envelhece) e,
+/// quando o comando cloud.reiniciar foi recebido, encerra o serviço com código de saída
+/// diferente de zero para que o gerenciador de serviços do Windows o inicie de novo.
+/// </summary>
+public sealed class HealthWatchdogService : BackgroundService
+{
+    private static readonly TimeSpan IntervaloHeartbeat = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan IntervaloVerificacao = TimeSpan.FromSeconds(1);
+
+    private readonly ILogger<HealthWatchdogService> _logger;
+    private readonly FusionRuntimeState _state;
+    private readonly IHostApplicationLifetime _lifetime;
+
+    private readonly string _arquivoHeartbeat = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        "VallaZa",
+        "DalsaBex",
+        "servico.heartbeat");
+
+    public HealthWatchdogService(
+        ILogger<HealthWatchdogService> logger,
+        FusionRuntimeState state,
+        IHostApplicationLifetime lifetime)
+    {
+        _logger = logger;
+        _state = state;
+        _lifetime = lifetime;
+    }
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        _logger.LogInformation("Monitor de saúde iniciado. Heartbeat: {Arquivo}", _arquivoHeartbeat);
+
+        var ultimoHeartbeat = DateTime.MinValue;
+
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            if (_state.RestartRequested)
+            {
+                _logger.LogWarning("Reinício do serviço solicitado. Encerrando para o Windows iniciar novamente.");
+
+                Environment.ExitCode = 1;
+                _lifetime.StopApplication();
+                return;
+            }
+
+            if (DateTime.UtcNow - ultimoHeartbeat >= IntervaloHeartbeat)
+            {
+                ultimoHeartbeat = DateTime.UtcNow;
+
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(_arquivoHeartbeat)!);
+
+                    var tmp = _arquivoHeartbeat + ".tmp";
+                    await File.WriteAllTextAsync(tmp, DateTime.UtcNow.ToString("O"), stoppingToken);
+                    File.Move(tmp, _arquivoHeartbeat, true);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning("Não foi possível gravar o heartbeat do serviço: {Erro}", ex.Message);
+                }
+            }
+
+            try
+            {
+                await Task.Delay(IntervaloVerificacao, stoppingToken);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+        }
+    }
+}

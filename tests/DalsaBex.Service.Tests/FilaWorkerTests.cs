@@ -1,0 +1,75 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DalsaBex.Service.Tests;
+
+[Collection("PastaCompartilhada")]
+public class FilaWorkerTests
+{
+    private static string CriarZip(string pasta, string nome, string conteudo)
+    {
+        var caminho = Path.Combine(pasta, nome);
+        using (var zip = ZipFile.Open(caminho, ZipArchiveMode.Create))
+        using (var escrita = new StreamWriter(zip.CreateEntry("dados.sql").Open()))
+            escrita.Write(conteudo);
+        return caminho;
+    }
+
+    [Theory]
+    [InlineData(200, "ENVIADO", "0")]
+    [InlineData(507, "PENDENTE", "1")]
+    public async Task Worker_enfileira_backup_concluido_da_pasta_e_envia_para_a_nuvem(
+        int respostaUpload, string statusEsperado, string tentativasEsperadas)
+    {
+        using var pasta = new PastaDalsaBexIsolada();
+        using var nuvem = new ServidorHttpLocal(caminho => caminho switch
+        {
+            "/api/ativar.php" => (200, "{\"ok\":true,\"status\":\"PENDENTE\",\"conta_criada\":true}"),
+            "/api/status_ativacao.php" => (200, "{\"ok\":true,\"status\":\"aprovada\"}"),
+            "/api/upload.php" => (respostaUpload, "{\"ok\":false}"),
+            _ => (404, "{}")
+        });
+        await pasta.CadastrarOpenAsync();
+        pasta.SalvarConfig(new ServiceConfig { PastaBackup = pasta.Temp });
+
+        var backup = CriarZip(pasta.Temp, "ERP_2026-12-10.zip", "INSERT INTO pedido VALUES (1);");
+        File.Copy(backup, Path.Combine(pasta.Temp, "copia_mesmo_conteudo.zip"));
+        File.WriteAllText(Path.Combine(pasta.Temp, "nao_compactado.zip"), "texto");
+        File.WriteAllText(Path.Combine(pasta.Temp, "leiame.txt"), "texto");
+        foreach (var arquivo in Directory.GetFiles(pasta.Temp))
+            File.SetLastWriteTimeUtc(arquivo, DateTime.UtcNow.AddMinutes(-5));
+        // Ainda sendo gravado: fica para um próximo ciclo.
+        CriarZip(pasta.Temp, "gravando_agora.zip", "outro");
+
+        using var servicos = PastaDalsaBexIsolada.Montar(nuvem.Url);
+        var worker = servicos.GetRequiredService<Worker>();
+        await worker.StartAsync(default);
+        try
+        {
+            await PastaDalsaBexIsolada.EsperarAsync(() =>
+                PastaDalsaBexIsolada.Consultar("SELECT Status || '/' || Tentativas FROM Backups")
+                == statusEsperado + "/" + tentativasEsperadas);
+        }
+        finally
+        {
+            await worker.StopAsync(default);
+        }
+
+        Assert.Equal("1", PastaDalsaBexIsolada.Consultar("SELECT COUNT(*) FROM Backups"));
+        Assert.Equal("2", PastaDalsaBexIsolada.Consultar("SELECT COUNT(*) FROM ArquivosVerificados"));
+        Assert.Equal(PastaDalsaBexIsolada.Cnpj, PastaDalsaBexIsolada.Consultar("SELECT Cnpj FROM EmpresaAtual"));
+        Assert.Equal(statusEsperado == "ENVIADO", PastaDalsaBexIsolada.Consultar("SELECT UltimoErro FROM Backups") is null);
+
+        var upload = Assert.Single(nuvem.Recebidas, r => r.Caminho == "/api/upload.php");
+        var instalacao = await new InstalacaoService().ObterOuCriarAsync();
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(backup))), upload.Cabecalhos["X-VALLAZA-SHA256"]);
+        Assert.Equal(instalacao.InstalacaoId, upload.Cabecalhos["X-VALLAZA-INSTALL-ID"]);
+        Assert.Equal(instalacao.TokenInstalacao, upload.Cabecalhos["X-VALLAZA-INSTALL-TOKEN"]);
+        Assert.Equal("chave-teste", upload.Cabecalhos["X-VALLAZA-API-KEY"]);
+        Assert.Equal(PastaDalsaBexIsolada.Cnpj, upload.Cabecalhos["X-VALLAZA-CNPJ"]);
+        Assert.Contains("name=arquivo", Encoding.Latin1.GetString(upload.Corpo));
+        Assert.Contains(Convert.ToHexString(File.ReadAllBytes(backup)), Convert.ToHexString(upload.Corpo));
+    }
+}

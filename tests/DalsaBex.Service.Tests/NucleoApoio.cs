@@ -1,0 +1,184 @@
+using System.Collections.Concurrent;
+using System.Collections.Specialized;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DalsaBex.Service.Tests;
+
+/// <summary>
+/// Guarda o conteúdo de CommonApplicationData/VallaZa/DalsaBex durante o teste (pasta vazia) e o devolve no fim.
+/// </summary>
+internal sealed class PastaDalsaBexIsolada : IDisposable
+{
+    public static readonly string Pasta = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VallaZa", "DalsaBex");
+
+    public const string Cnpj = "12345678000195";
+
+    private readonly string _guardada = Pasta + ".guardada-" + Guid.NewGuid().ToString("N");
+
+    public string Temp { get; } = Directory.CreateTempSubdirectory("dalsabex-nucleo-").FullName;
+
+    public PastaDalsaBexIsolada()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.CreateDirectory(Pasta);
+        Directory.Move(Pasta, _guardada);
+        Directory.CreateDirectory(Pasta);
+    }
+
+    public void SalvarConfig(ServiceConfig config) =>
+        File.WriteAllText(Path.Combine(Pasta, "config.json"), JsonSerializer.Serialize(config));
+
+    public Task CadastrarOpenAsync(OpenConfig? config = null, string senha = "") =>
+        new OpenConfigService().SalvarAsync(
+            config ?? new OpenConfig { RazaoSocial = "Lanchonete Teste", Cnpj = Cnpj, PastaBackup = Temp }, senha);
+
+    public static string? Consultar(string sql)
+    {
+        try
+        {
+            using var conexao = new SqliteConnection(
+                $"Data Source={Path.Combine(Pasta, "dalsabex.db")};Mode=ReadOnly;Pooling=False");
+            conexao.Open();
+            using var comando = new SqliteCommand(sql, conexao);
+            return comando.ExecuteScalar() is { } valor and not DBNull ? Convert.ToString(valor) : null;
+        }
+        catch (SqliteException)
+        {
+            return null;
+        }
+    }
+
+    public static async Task EsperarAsync(Func<bool> condicao, int segundos = 90)
+    {
+        var limite = DateTime.UtcNow.AddSeconds(segundos);
+        while (!condicao())
+        {
+            if (DateTime.UtcNow > limite)
+                throw new TimeoutException("Condição não atendida a tempo.");
+            await Task.Delay(200);
+        }
+    }
+
+    /// <summary>Os serviços do núcleo ligados como no Program.cs.</summary>
+    public static ServiceProvider Montar(string apiUrl)
+    {
+        var s = new ServiceCollection();
+        s.AddLogging();
+        s.AddSingleton<IConfiguration>(new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["DalsaBex:ApiUrl"] = apiUrl,
+                ["DalsaBex:ApiKey"] = "chave-teste"
+            })
+            .Build());
+        s.AddSingleton<HashService>();
+        s.AddSingleton<ModoInstalacaoService>();
+        s.AddSingleton<OpenConfigService>();
+        s.AddSingleton<OpenDatabaseBackupService>();
+        s.AddSingleton<EmpresaService>();
+        s.AddSingleton<FilaService>();
+        s.AddSingleton<ConfigService>();
+        s.AddSingleton<InstalacaoService>();
+        s.AddSingleton<CloudClientSettingsService>();
+        s.AddHttpClient<AtivacaoService>();
+        s.AddHttpClient<CloudUploadService>();
+        s.AddHttpClient<PlanoService>();
+        s.AddSingleton<Worker>();
+        s.AddSingleton<AutoBackupService>();
+        return s.BuildServiceProvider();
+    }
+
+    public static void ExecutarSql(bool mariaDb, string sql, string? banco = null)
+    {
+        var psi = new ProcessStartInfo(mariaDb ? "mysql" : "psql")
+        {
+            RedirectStandardError = true,
+            RedirectStandardOutput = true
+        };
+        if (mariaDb)
+        {
+            psi.Environment["MYSQL_PWD"] = "dalsabex";
+            foreach (var a in new[] { "-h127.0.0.1", "-udalsabex", "-e", sql })
+                psi.ArgumentList.Add(a);
+            if (banco != null)
+                psi.ArgumentList.Add(banco);
+        }
+        else
+        {
+            psi.Environment["PGPASSWORD"] = "dalsabex";
+            foreach (var a in new[] { "-h", "127.0.0.1", "-U", "dalsabex", "-v", "ON_ERROR_STOP=1", "-d", banco ?? "postgres", "-c", sql })
+                psi.ArgumentList.Add(a);
+        }
+
+        using var p = Process.Start(psi)!;
+        var erro = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        if (p.ExitCode != 0)
+            throw new InvalidOperationException(erro);
+    }
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(Pasta, true);
+        Directory.Move(_guardada, Pasta);
+        try { Directory.Delete(Temp, true); } catch { }
+    }
+}
+
+internal sealed record RequisicaoRecebida(string Caminho, NameValueCollection Cabecalhos, byte[] Corpo);
+
+/// <summary>Servidor HTTP em 127.0.0.1 que responde pelo caminho pedido e guarda as requisições.</summary>
+internal sealed class ServidorHttpLocal : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly Func<string, (int Status, string Corpo)> _responder;
+
+    public ConcurrentQueue<RequisicaoRecebida> Recebidas { get; } = new();
+
+    public string Url { get; }
+
+    public ServidorHttpLocal(Func<string, (int Status, string Corpo)> responder)
+    {
+        _responder = responder;
+        var livre = new TcpListener(IPAddress.Loopback, 0);
+        livre.Start();
+        var porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+        livre.Stop();
+        Url = $"http://127.0.0.1:{porta}/api";
+        _listener.Prefixes.Add($"http://127.0.0.1:{porta}/");
+        _listener.Start();
+        _ = Task.Run(AtenderAsync);
+    }
+
+    private async Task AtenderAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await _listener.GetContextAsync(); }
+            catch { return; }
+
+            using var corpo = new MemoryStream();
+            await ctx.Request.InputStream.CopyToAsync(corpo);
+            var caminho = ctx.Request.Url!.AbsolutePath;
+            Recebidas.Enqueue(new RequisicaoRecebida(caminho, ctx.Request.Headers, corpo.ToArray()));
+            var (status, texto) = _responder(caminho);
+            var bytes = Encoding.UTF8.GetBytes(texto);
+            ctx.Response.StatusCode = status;
+            ctx.Response.ContentType = "application/json";
+            await ctx.Response.OutputStream.WriteAsync(bytes);
+            ctx.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}
