@@ -9,4 +9,5 @@ dotnet build 001_DalsaBexApp/DalsaBex.App.csproj -nologo -v q
 dotnet test tests/DalsaBex.App.Tests/DalsaBex.App.Tests.csproj -nologo
 
 dotnet build 002_DalsaBexService/DalsaBex.Service.csproj -nologo -v q
+dotnet build stubs/DalsaBex.Stubs.Server/DalsaBex.Stubs.Server.csproj -nologo -v q
 dotnet test tests/DalsaBex.Service.Tests/DalsaBex.Service.Tests.csproj -nologo

@@ -1,0 +1,55 @@
+// In-memory state of the stand-in server (Program.cs says what it stands in for). Guarded by lock(Estado).
+using System.Text.Json.Nodes;
+
+namespace DalsaBex.Stubs.Server;
+
+public sealed class Estado(string pasta, long limiteGratuito, TimeSpan esperaSefaz)
+{
+    public readonly string Pasta = pasta;
+    public readonly long LimiteGratuito = limiteGratuito;
+    public readonly TimeSpan EsperaSefaz = esperaSefaz;
+    public long Seq;
+    public readonly Dictionary<string, Inst> Insts = new();
+    public readonly Dictionary<string, Conta> Contas = new();
+    public readonly List<Food99Evento> Food99Fila = new();
+    public readonly Dictionary<string, List<DfeDoc>> Dfe = new();      // interested CNPJ -> documents in NSU order
+    public readonly Dictionary<string, DateTime> Dfe137 = new();       // CNPJ -> when a distNSU last got 137
+    public readonly Dictionary<string, NFe> NFes = new();              // chNFe -> NF-e given by a test
+    public readonly HashSet<string> Eventos = new();                   // chNFe|tpEvento|nSeqEvento accepted
+    public readonly Dictionary<string, string> IfoodCodigos = new();   // authorizationCode -> verifier
+    public readonly Dictionary<string, DateTime> IfoodTokens = new();  // accessToken -> expiry
+    public readonly HashSet<string> IfoodRefresh = new();
+    public readonly Dictionary<string, JsonNode> IfoodPedidos = new();
+    public readonly List<JsonObject> IfoodEventos = new();             // not acknowledged yet
+    public readonly HashSet<string> Food99Lojas = new();               // app_shop_id authorized by a test
+    public readonly Dictionary<string, (string Loja, DateTime Expira)> Food99Tokens = new();
+    public readonly Dictionary<string, JsonNode> Food99Pedidos = new();
+}
+
+public sealed class Inst { public string Id = "", Token = "", Cnpj = "", Status = "PENDENTE", Computador = "", Origem = ""; }
+
+public sealed class Conta
+{
+    public string Cnpj = "", Razao = "", Plano = "GRATUITO";
+    public bool Pago;
+    public long Limite, PlanoSolicitadoMb;
+    public readonly Dictionary<string, Arq> Arquivos = new();
+    public readonly List<Notif> Notificacoes = new();
+    public long Usado => Arquivos.Values.Sum(a => a.Tamanho);
+}
+
+public sealed record Arq(string Nome, long Tamanho, DateTime Data, string Sha256, string Caminho);
+public sealed class Notif { public long Id; public string Titulo = "", Mensagem = "", Nivel = "INFO"; public bool Lida; }
+public sealed record DfeDoc(long Nsu, string Schema, string Xml, string Chave);
+public sealed class NFe { public string Dest = "", Proc = ""; public bool Liberada; } // Liberada: after ciência / confirmação
+
+public sealed record Food99Evento(long Id, string Chave, string Tipo, string OrderId, JsonNode Payload, long Timestamp)
+{
+    public object Json() => new { id = Id.ToString(), type = Tipo, order_id = OrderId, payload = Payload, timestamp = Timestamp };
+}
+
+public static class Util
+{
+    public static string Digitos(string? s) => new((s ?? "").Where(char.IsAsciiDigit).ToArray());
+    public static string Token() => Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+}

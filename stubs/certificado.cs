@@ -1,0 +1,20 @@
+// Test e-CNPJ for runs off Windows (stands in for the company's A1 certificate installed in Windows'
+// "Personal" store): a self-signed RSA certificate with its private key, the CNPJ in its subject as
+// ICP-Brasil writes it ("CN=RAZAO:CNPJ"), put in the current user's personal store (X509Store My /
+// CurrentUser), where DFeCertificateService looks. A previous one with the same subject is replaced.
+// Use: dotnet run stubs/certificado.cs -- "RAZAO SOCIAL" CNPJ
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+var assunto = $"CN={args[0]}:{args[1]}, OU=Certificado PJ A1, O=ICP-Brasil, C=BR";
+using var rsa = RSA.Create(2048);
+var pedido = new CertificateRequest(assunto, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+using var gerado = pedido.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+using var cert = X509CertificateLoader.LoadPkcs12(gerado.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+
+using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+store.Open(OpenFlags.ReadWrite);
+foreach (var antigo in store.Certificates.Where(c => c.Subject == cert.Subject))
+    store.Remove(antigo);
+store.Add(cert);
+Console.WriteLine($"{cert.Subject} {cert.Thumbprint}");
