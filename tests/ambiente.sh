@@ -11,6 +11,8 @@ command -v mysqld >/dev/null || faltando+=(mariadb-server)
 command -v mysqldump >/dev/null || faltando+=(mariadb-client)
 command -v pg_ctlcluster >/dev/null || faltando+=(postgresql)
 command -v sqlite3 >/dev/null || faltando+=(sqlite3)
+command -v curl >/dev/null || faltando+=(curl)         # stubs/preparar.sh e executar.sh
+command -v openssl >/dev/null || faltando+=(openssl)
 
 if [ ${#faltando[@]} -gt 0 ]; then
   export DEBIAN_FRONTEND=noninteractive
@@ -31,7 +33,7 @@ GRANT ALL PRIVILEGES ON *.* TO 'dalsabex'@'127.0.0.1' WITH GRANT OPTION;
 FLUSH PRIVILEGES;
 SQL
 
-versao=$(ls /etc/postgresql 2>/dev/null | sort -n | tail -1)
+versao=$(ls /etc/postgresql 2>/dev/null | sort -n | tail -1 || true)   # sem /etc/postgresql: nenhum cluster ainda
 if [ -z "$versao" ]; then
   versao=$(ls /usr/lib/postgresql | sort -n | tail -1)
   pg_createcluster "$versao" main >/dev/null

@@ -26,13 +26,12 @@ public sealed class Estado(string pasta, long limiteGratuito, TimeSpan esperaSef
     public readonly Dictionary<string, JsonNode> Food99Pedidos = new();
 }
 
-public sealed class Inst { public string Id = "", Token = "", Cnpj = "", Status = "PENDENTE", Computador = "", Origem = ""; }
+public sealed class Inst { public string Id = "", Token = "", Cnpj = "", Status = "PENDENTE"; }
 
 public sealed class Conta
 {
-    public string Cnpj = "", Razao = "", Plano = "GRATUITO";
-    public bool Pago;
-    public long Limite, PlanoSolicitadoMb;
+    public string Plano = "GRATUITO"; // the free plan, unpaid; only /_teste/plano sets a paid one
+    public long Limite;
     public readonly Dictionary<string, Arq> Arquivos = new();
     public readonly List<Notif> Notificacoes = new();
     public long Usado => Arquivos.Values.Sum(a => a.Tamanho);

@@ -45,35 +45,30 @@ IResult? Autenticar(HttpRequest r, bool aprovada, out Inst inst, out Conta conta
 }
 
 // ativar.php / cadastro_open.php: registers the installation (PENDENTE) and the CNPJ's account (GRATUITO).
-async Task<IResult> Registrar(HttpRequest r, bool open)
+IResult Registrar(HttpRequest r)
 {
     if (Cred(r, out var cr) is { } e) return e;
     var (cnpj, id, tok) = cr;
-    var f = await Form(r);
-    string Campo(string k) => f?[k].ToString() ?? "";
     lock (st)
     {
         if (st.Insts.TryGetValue(id, out var i) && (i.Token != tok || (i.Cnpj != cnpj && i.Status != "PENDENTE")))
             return Erro(403, i.Token != tok ? "Token da instalação inválido." : "Instalação vinculada a outro CNPJ.");
         var criada = !st.Contas.ContainsKey(cnpj);
-        var c = criada ? st.Contas[cnpj] = new Conta { Cnpj = cnpj, Limite = st.LimiteGratuito } : st.Contas[cnpj];
-        if (Campo("razao").Length > 0) c.Razao = Campo("razao");
-        if (open && long.TryParse(Campo("plano_mb"), out var mb)) c.PlanoSolicitadoMb = mb; // recorded only, never granted here
+        // The plan asked for in cadastro_open.php (plano_mb) is never granted here.
+        var c = criada ? st.Contas[cnpj] = new Conta { Limite = st.LimiteGratuito } : st.Contas[cnpj];
         i ??= st.Insts[id] = new Inst { Id = id, Token = tok };
         i.Cnpj = cnpj;
-        if (Campo("computador").Length > 0) i.Computador = Campo("computador");
-        if (Campo("origem").Length > 0) i.Origem = Campo("origem");
         return J(new { ok = true, conta_criada = criada, status = i.Status, plano = c.Plano, limite_bytes = c.Limite, erro = "" });
     }
 }
 
 var api = app.MapGroup("/api");
-api.MapPost("/ativar.php", (HttpRequest r) => Registrar(r, false));
-api.MapPost("/cadastro_open.php", (HttpRequest r) => Registrar(r, true));
+api.MapPost("/ativar.php", Registrar);
+api.MapPost("/cadastro_open.php", Registrar);
 api.MapGet("/status_ativacao.php", (HttpRequest r) => { lock (st) return Autenticar(r, false, out var i, out _) ?? J(new { ok = true, status = i.Status }); });
 api.MapGet("/status.php", (HttpRequest r) =>
 {
-    lock (st) return Autenticar(r, false, out var i, out var c) ?? J(new { ok = true, status = i.Status, plano = c.Plano, pago = c.Pago, limite_bytes = c.Limite, usado_bytes = c.Usado });
+    lock (st) return Autenticar(r, false, out _, out var c) ?? J(new { ok = true, plano = c.Plano });
 });
 api.MapPost("/upload.php", async (HttpRequest r) =>
 {
@@ -162,15 +157,14 @@ teste.MapPost("/aprovar", (string cnpj, string? status) =>
         return l.Count == 0 ? Erro(404, "Nenhuma instalação para o CNPJ.") : J(new { ok = true, instalacoes = l.Select(i => new { i.Id, i.Status }) });
     }
 });
-teste.MapPost("/plano", (string cnpj, string plano, long? limite_mb, long? limite_bytes, bool? pago) =>
+teste.MapPost("/plano", (string cnpj, string plano, long? limite_mb, long? limite_bytes) =>
 {
     lock (st)
     {
         if (!st.Contas.TryGetValue(Util.Digitos(cnpj), out var c)) return Erro(404, "Conta não encontrada.");
         c.Plano = plano.ToUpperInvariant();
-        c.Pago = pago ?? c.Plano != "GRATUITO";
         c.Limite = limite_bytes ?? (limite_mb << 20) ?? c.Limite;
-        return J(new { ok = true, plano = c.Plano, pago = c.Pago, limite_bytes = c.Limite });
+        return J(new { ok = true, plano = c.Plano, limite_bytes = c.Limite });
     }
 });
 teste.MapPost("/notificacao", (string cnpj, string titulo, string mensagem, string? nivel) =>
@@ -182,16 +176,6 @@ teste.MapPost("/notificacao", (string cnpj, string titulo, string mensagem, stri
         return J(new { ok = true, id = st.Seq });
     }
 });
-teste.MapGet("/estado", () =>
-{
-    lock (st)
-        return J(new
-        {
-            instalacoes = st.Insts.Values.Select(i => new { i.Id, i.Cnpj, i.Status, i.Origem, i.Computador }),
-            contas = st.Contas.Values.Select(c => new { c.Cnpj, c.Razao, c.Plano, c.Pago, c.Limite, c.Usado, c.PlanoSolicitadoMb, arquivos = c.Arquivos.Keys })
-        });
-});
-
 Sefaz.Map(app, teste, st);
 Food.Map(app, teste, st);
 app.Run();

@@ -13,31 +13,26 @@ public enum OleDbType
     LongVarWChar = 203
 }
 
+// Only the type and the value: Jet binds parameters by position, so their names and sizes are not kept.
 public sealed class OleDbParameter
 {
-    public string ParameterName { get; set; } = "";
-
     public OleDbType OleDbType { get; set; }
-
-    public int Size { get; set; }
 
     public object? Value { get; set; }
 }
 
 public sealed class OleDbParameterCollection : List<OleDbParameter>
 {
-    public OleDbParameter Add(string parameterName, OleDbType oleDbType) => Add(parameterName, oleDbType, 0);
-
-    public OleDbParameter Add(string parameterName, OleDbType oleDbType, int size)
+    public OleDbParameter Add(string parameterName, OleDbType oleDbType, int size = 0)
     {
-        var parametro = new OleDbParameter { ParameterName = parameterName, OleDbType = oleDbType, Size = size };
+        var parametro = new OleDbParameter { OleDbType = oleDbType };
         Add(parametro);
         return parametro;
     }
 
     public OleDbParameter AddWithValue(string parameterName, object? value)
     {
-        var parametro = new OleDbParameter { ParameterName = parameterName, Value = value };
+        var parametro = new OleDbParameter { Value = value };
         Add(parametro);
         return parametro;
     }

@@ -8,24 +8,24 @@ public sealed class SqlConnectionStringBuilder
 {
     private readonly System.Data.SqlClient.SqlConnectionStringBuilder _builder = new();
 
-    public string DataSource { get => _builder.DataSource; set => _builder.DataSource = value; }
+    public string DataSource { set => _builder.DataSource = value; }
 
-    public string InitialCatalog { get => _builder.InitialCatalog; set => _builder.InitialCatalog = value; }
+    public string InitialCatalog { set => _builder.InitialCatalog = value; }
 
-    public string UserID { get => _builder.UserID; set => _builder.UserID = value; }
+    public string UserID { set => _builder.UserID = value; }
 
-    public string Password { get => _builder.Password; set => _builder.Password = value; }
+    public string Password { set => _builder.Password = value; }
 
-    public bool Encrypt { get => _builder.Encrypt; set => _builder.Encrypt = value; }
+    public bool Encrypt { set => _builder.Encrypt = value; }
 
-    public bool TrustServerCertificate { get => _builder.TrustServerCertificate; set => _builder.TrustServerCertificate = value; }
+    public bool TrustServerCertificate { set => _builder.TrustServerCertificate = value; }
 
-    public int ConnectTimeout { get => _builder.ConnectTimeout; set => _builder.ConnectTimeout = value; }
+    public int ConnectTimeout { set => _builder.ConnectTimeout = value; }
 
     public string ConnectionString => _builder.ConnectionString;
 }
 
-public sealed class SqlConnection : IDisposable, IAsyncDisposable
+public sealed class SqlConnection : IAsyncDisposable
 {
     private readonly System.Data.SqlClient.SqlConnection _conexao;
 
@@ -35,8 +35,6 @@ public sealed class SqlConnection : IDisposable, IAsyncDisposable
     }
 
     public Task OpenAsync() => _conexao.OpenAsync();
-
-    public void Dispose() => _conexao.Dispose();
 
     public ValueTask DisposeAsync()
     {

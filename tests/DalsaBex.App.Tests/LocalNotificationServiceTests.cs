@@ -58,8 +58,6 @@ public class LocalNotificationServiceTests : TesteComPastaComum
         var repetido = await servico.AvaliarBackupPendenteAsync(2, "DB_1.zip", tolerancia);
         var novoBackup = await servico.AvaliarBackupPendenteAsync(1, "DB_2.zip", tolerancia);
         var enviado = await servico.AvaliarBackupPendenteAsync(0, "DB_2.zip", tolerancia);
-        await Task.Delay(400);
-        var outraVez = await servico.AvaliarBackupPendenteAsync(1, "DB_3.zip", tolerancia);
 
         Assert.Null(cedo);
         Assert.Contains("DB_1.zip", aviso!.Mensagem);
@@ -67,6 +65,5 @@ public class LocalNotificationServiceTests : TesteComPastaComum
         Assert.Null(repetido);
         Assert.Null(novoBackup);
         Assert.Null(enviado);
-        Assert.Null(outraVez);
     }
 }

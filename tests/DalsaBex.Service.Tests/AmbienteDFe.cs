@@ -96,6 +96,8 @@ public sealed class AmbienteDFe : IAsyncDisposable
     public X509Certificate2 Certificado { get; }
     public ServiceProvider Servicos { get; }
     private const string Mdb = @"C:\VallaZa\db_mysql.mdb";
+    // O que já havia nesses arquivos da pasta atual volta no fim.
+    private readonly Dictionary<string, byte[]> _originais = new[] { Mdb, Retorno }.Where(File.Exists).ToDictionary(a => a, File.ReadAllBytes);
 
     public AmbienteDFe()
     {
@@ -176,6 +178,7 @@ public sealed class AmbienteDFe : IAsyncDisposable
         File.Delete(Mdb);
         await SqlAsync($"DROP DATABASE IF EXISTS `{Banco}`", "");
         File.Delete(Retorno);
+        foreach (var (arquivo, bytes) in _originais) File.WriteAllBytes(arquivo, bytes);
         if (Directory.Exists(@"C:\VallaZa\DFe")) Directory.Delete(@"C:\VallaZa\DFe", true);
     }
 }

@@ -86,6 +86,36 @@ public class AutoBackupTests
         }
     }
 
+    [Fact]
+    public async Task Backup_automatico_VallaZa_roda_o_mysqldump_do_ERP_com_o_banco_do_db_mysql_mdb()
+    {
+        using var pasta = new PastaDalsaBexIsolada();
+        await using var amb = await AmbienteDFe.CriarAsync();
+        await amb.SqlAsync("CREATE TABLE pedido_vallaza (id int primary key); INSERT INTO pedido_vallaza VALUES (1)");
+        // O mysqldump.exe embarcado no ERP, aqui um script que chama o mysqldump real.
+        const string MySqlVallaZa = @"C:\VallaZa\WS_DataBase\MySQL";
+        var existia = Directory.Exists(MySqlVallaZa);
+        var dump = Path.Combine(Directory.CreateDirectory(Path.Combine(MySqlVallaZa, "bin")).FullName, "mysqldump.exe");
+        File.WriteAllText(dump, "#!/bin/sh\nexec mysqldump \"$@\"\n");
+        File.SetUnixFileMode(dump, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        try
+        {
+            pasta.SalvarConfig(new ServiceConfig { PastaBackup = pasta.Temp, GerarBackupBancoNesteComputador = true, BackupBancoAutomatico = true });
+            using var servicos = PastaDalsaBexIsolada.Montar("http://127.0.0.1:1/api");
+            await RodarCicloAsync(servicos, "BANCO");
+
+            Assert.Null(Estado("BANCO", "UltimoErro"));
+            using var zip = ZipFile.OpenRead(Assert.Single(Directory.GetFiles(pasta.Temp, "DB_*.zip")));
+            var sql = Assert.Single(zip.Entries);
+            Assert.Equal(amb.Banco + ".sql", sql.FullName);
+            Assert.Contains("pedido_vallaza", new StreamReader(sql.Open()).ReadToEnd());
+        }
+        finally
+        {
+            if (!existia) Directory.Delete(MySqlVallaZa, true);
+        }
+    }
+
     [Theory]
     [InlineData(-40, null, true)]    // falhou há 40 min: nova tentativa
     [InlineData(-10, null, false)]   // falhou há 10 min: ainda aguarda

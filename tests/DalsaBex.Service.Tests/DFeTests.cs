@@ -189,4 +189,16 @@ public class DFeTests
         await worker.ExecuteTask!;
         Assert.Equal(5L, await amb.SqlAsync($"SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA='{amb.Banco}' AND TABLE_NAME LIKE 'tb_dfe_%'"));
     }
+
+    [Fact]
+    public async Task EmpresaVallaZaVemDoDbMysqlMdbEDaPrimeiraLinhaDeDadosDaEmpresa()
+    {
+        await using var amb = await CriarAsync();
+        await amb.SqlAsync("CREATE TABLE `dados da empresa` (Codigo INT AUTO_INCREMENT PRIMARY KEY, Razao VARCHAR(150), CNPJ VARCHAR(18));" +
+            "INSERT INTO `dados da empresa` (Codigo, Razao, CNPJ) VALUES (2, 'Filial', '33.444.555/0002-47'), (1, 'Matriz', '33.444.555/0001-66')");
+
+        var empresa = await amb.Get<EmpresaService>().ObterEmpresaAsync();
+
+        Assert.Equal(("Matriz", Cnpj), (empresa!.Razao, empresa.Cnpj));
+    }
 }

@@ -72,4 +72,29 @@ public class FilaWorkerTests
         Assert.Contains("name=arquivo", Encoding.Latin1.GetString(upload.Corpo));
         Assert.Contains(Convert.ToHexString(File.ReadAllBytes(backup)), Convert.ToHexString(upload.Corpo));
     }
+
+    [Fact]
+    public async Task Retencao_apaga_so_os_zips_enviados_mais_antigos_de_cada_tipo()
+    {
+        using var pasta = new PastaDalsaBexIsolada();
+        using var servicos = PastaDalsaBexIsolada.Montar("http://127.0.0.1:1/api");
+        var fila = servicos.GetRequiredService<FilaService>();
+        await fila.InicializarAsync();
+        string[] nomes = ["DB_1.zip", "DB_2.zip", "DB_3.zip", "XML_1.zip"];
+        for (var i = 0; i < nomes.Length; i++)
+        {
+            var caminho = Path.Combine(pasta.Temp, nomes[i]);
+            File.WriteAllText(caminho, nomes[i]);
+            await fila.AdicionarBackupAsync(new BackupItem
+            {
+                CaminhoArquivo = caminho, NomeArquivo = nomes[i], Cnpj = PastaDalsaBexIsolada.Cnpj, HashSha256 = nomes[i], CriadoEm = DateTime.Now
+            });
+            if (nomes[i] != "DB_3.zip") await fila.MarcarComoEnviadoAsync(i + 1);
+        }
+
+        await fila.LimparBackupsLocaisEnviadosAsync(1);
+
+        // Fica o DB enviado mais recente, o DB ainda pendente e o único XML.
+        Assert.Equal(["DB_2.zip", "DB_3.zip", "XML_1.zip"], Directory.GetFiles(pasta.Temp).Select(Path.GetFileName).Order());
+    }
 }

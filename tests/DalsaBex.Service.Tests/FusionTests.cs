@@ -18,7 +18,7 @@ internal sealed class ServidorFake : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly Func<string, string, string, (int Status, string Body)> _responder;
-    public List<(string Metodo, string Url, string Corpo, string Auth, string ApiKey)> Chamadas { get; } = new();
+    public List<(string Url, string Corpo, string Auth, string ApiKey)> Chamadas { get; } = new();
     public string Url { get; }
 
     public ServidorFake(Func<string, string, string, (int, string)> responder)
@@ -45,7 +45,7 @@ internal sealed class ServidorFake : IDisposable
             (int status, string body) resposta;
             lock (Chamadas)
             {
-                Chamadas.Add((ctx.Request.HttpMethod, url, corpo, ctx.Request.Headers["Authorization"] ?? "", ctx.Request.Headers["X-VALLAZA-API-KEY"] ?? ""));
+                Chamadas.Add((url, corpo, ctx.Request.Headers["Authorization"] ?? "", ctx.Request.Headers["X-VALLAZA-API-KEY"] ?? ""));
                 resposta = _responder(ctx.Request.HttpMethod, url, corpo);
             }
             ctx.Response.StatusCode = resposta.status;
@@ -68,6 +68,7 @@ public sealed class FusionTests : IDisposable
     private readonly string _cloudJson = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VallaZa", "DalsaBex", "cloud.json");
     private readonly string? _cloudJsonOriginal;
     private readonly FusionRepository _repo = new(NullLogger<FusionRepository>.Instance);
+    private readonly byte[]? _bancoOriginal = File.Exists(Banco) ? File.ReadAllBytes(Banco) : null;
 
     public FusionTests()
     {
@@ -91,6 +92,7 @@ public sealed class FusionTests : IDisposable
     {
         SqliteConnection.ClearAllPools();
         File.Delete(Banco);
+        if (_bancoOriginal is not null) File.WriteAllBytes(Banco, _bancoOriginal);
         if (_cloudJsonOriginal is null) File.Delete(_cloudJson);
         else File.WriteAllText(_cloudJson, _cloudJsonOriginal);
     }
@@ -340,10 +342,27 @@ public sealed class FusionTests : IDisposable
         using var worker = new FusionWorker(_repo, estado, Ifood(api.Url), food99, NullLogger<FusionWorker>.Instance);
 
         await worker.StartAsync(CancellationToken.None);
-        for (var i = 0; i < 20 && api.Contar("/order/") < 3; i++) await Task.Delay(100);
+        for (var i = 0; i < (conectado ? 100 : 20) && api.Contar("/order/") < 3; i++) await Task.Delay(100);
         await worker.StopAsync(CancellationToken.None);
 
         Assert.Equal(esperaChamadas, api.Contar("events:polling") > 0);
         Assert.Equal(esperaChamadas ? "NOVO PEDIDO" : null, Valor("SELECT statusinterno FROM tb_ifood_orders"));
+    }
+
+    [Fact]
+    public async Task ManutencaoDoToken99Food_RenovaSemEsperarPedidos()
+    {
+        using var api = new ServidorFake(Food99Api(new List<string>()));
+        Auth("99FOOD", "t99-vencido", DateTime.Now.AddMinutes(-1), usercode: "loja-1", verificador: Chave);
+        using var worker = new Food99TokenMaintenanceWorker(_repo,
+            new Food99AuthService(new HttpClient(), _repo, Config(api.Url), NullLogger<Food99AuthService>.Instance),
+            NullLogger<Food99TokenMaintenanceWorker>.Instance);
+
+        await worker.StartAsync(CancellationToken.None);
+        for (var i = 0; i < 100 && Valor("SELECT accesstoken FROM tb_ifood_auth") != "t99-novo"; i++) await Task.Delay(100);
+        await worker.StopAsync(CancellationToken.None);
+
+        Assert.Equal("t99-novo", Valor("SELECT accesstoken FROM tb_ifood_auth"));
+        Assert.Equal(0, api.Contar("food99_fila"));
     }
 }

@@ -76,7 +76,8 @@ internal sealed class PastaDalsaBexIsolada : IDisposable
             .AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["DalsaBex:ApiUrl"] = apiUrl,
-                ["DalsaBex:ApiKey"] = "chave-teste"
+                ["DalsaBex:ApiKey"] = "chave-teste",
+                ["DalsaBex:CaminhoConfiguracaoMySql"] = @"C:\VallaZa\db_mysql.mdb"
             })
             .Build());
         s.AddSingleton<HashService>();
@@ -128,8 +129,11 @@ internal sealed class PastaDalsaBexIsolada : IDisposable
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();
-        Directory.Delete(Pasta, true);
+        // Renomear antes de apagar: o original volta mesmo que algo ainda escreva na pasta do teste.
+        var doTeste = Pasta + ".teste-" + Guid.NewGuid().ToString("N");
+        Directory.Move(Pasta, doTeste);
         Directory.Move(_guardada, Pasta);
+        Directory.Delete(doTeste, true);
         try { Directory.Delete(Temp, true); } catch { }
     }
 }

@@ -22,7 +22,6 @@ internal static class CompatibilidadeNet48
         // No net48 o diálogo não usa a descrição como título: a descrição aparece dentro dele.
         public bool UseDescriptionForTitle
         {
-            get => false;
             set { }
         }
     }

@@ -18,17 +18,13 @@ public sealed class HealthMonitorService
     private static readonly TimeSpan LimiteHeartbeat = TimeSpan.FromMinutes(2);
     private static readonly TimeSpan IntervaloEntreAvisos = TimeSpan.FromMinutes(30);
 
-    private readonly string _pastaBase;
+    private readonly string _pastaBase = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        "VallaZa",
+        "DalsaBex");
+
     private bool _emFalha;
     private DateTime _ultimoAvisoEm = DateTime.MinValue;
-
-    public HealthMonitorService(string? pastaBase = null)
-    {
-        _pastaBase = pastaBase ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "VallaZa",
-            "DalsaBex");
-    }
 
     private string ArquivoHeartbeatApp => Path.Combine(_pastaBase, "app.heartbeat");
 
@@ -90,25 +86,18 @@ public sealed class HealthMonitorService
 
     private async Task<bool> HeartbeatRecenteAsync()
     {
-        try
-        {
-            if (!File.Exists(ArquivoHeartbeatServico))
-            {
-                return false;
-            }
-
-            var conteudo = (await File.ReadAllTextAsync(ArquivoHeartbeatServico)).Trim();
-
-            if (!DateTime.TryParse(conteudo, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var ultimo))
-            {
-                return false;
-            }
-
-            return DateTime.UtcNow - ultimo.ToUniversalTime() <= LimiteHeartbeat;
-        }
-        catch (IOException)
+        if (!File.Exists(ArquivoHeartbeatServico))
         {
             return false;
         }
+
+        var conteudo = (await File.ReadAllTextAsync(ArquivoHeartbeatServico)).Trim();
+
+        if (!DateTime.TryParse(conteudo, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var ultimo))
+        {
+            return false;
+        }
+
+        return DateTime.UtcNow - ultimo.ToUniversalTime() <= LimiteHeartbeat;
     }
 }

@@ -7,17 +7,13 @@ public sealed class LocalNotificationService
     private const double PercentualAtencao = 80;
     private const double PercentualCritico = 95;
 
-    private readonly string _pastaBase;
+    private readonly string _pastaBase = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        "VallaZa",
+        "DalsaBex");
+
     private string? _backupPendente;
     private DateTime _pendenteDesde;
-
-    public LocalNotificationService(string? pastaBase = null)
-    {
-        _pastaBase = pastaBase ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "VallaZa",
-            "DalsaBex");
-    }
 
     private string ArquivoEstado => Path.Combine(_pastaBase, "notificacoes_locais.json");
 

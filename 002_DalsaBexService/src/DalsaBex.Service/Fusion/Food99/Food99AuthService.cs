@@ -20,32 +20,32 @@ public sealed class Food99AuthService
     public async Task<string> EnsureTokenAsync(FusionAuthRecord auth, CancellationToken ct)
     {
         // O registro recebido pode ser anterior a uma renovação já gravada (ciclo ou manutenção).
-        var atual = _repo.GetAuth(auth.Plataforma) ?? auth;
-        if (atual.AccessToken.Length > 0 && atual.TokenExpiracao > DateTime.Now.AddMinutes(10))
-            return atual.AccessToken;
+        var current = _repo.GetAuth(auth.Plataforma) ?? auth;
+        if (current.AccessToken.Length > 0 && current.TokenExpiracao > DateTime.Now.AddMinutes(10))
+            return current.AccessToken;
 
-        return await ObterAsync(atual, atual.AccessToken.Length > 0, ct);
+        return await FetchTokenAsync(current, current.AccessToken.Length > 0, ct);
     }
 
     public Task<string> ForceRefreshAsync(FusionAuthRecord auth, CancellationToken ct)
-        => ObterAsync(auth, true, ct);
+        => FetchTokenAsync(auth, true, ct);
 
-    private async Task<string> ObterAsync(FusionAuthRecord auth, bool renovar, CancellationToken ct)
+    private async Task<string> FetchTokenAsync(FusionAuthRecord auth, bool refreshFirst, CancellationToken ct)
     {
         var (appId, appSecret) = FusionCredentials.Food99(auth.Modo);
         var query = $"?app_id={Uri.EscapeDataString(appId)}&app_secret={Uri.EscapeDataString(appSecret)}&app_shop_id={Uri.EscapeDataString(auth.UserCode)}";
         try
         {
-            if (renovar)
+            if (refreshFirst)
             {
-                using var refresh = await LerAsync("/v1/auth/authtoken/refresh" + query, ct);
+                using var refresh = await GetJsonAsync("/v1/auth/authtoken/refresh" + query, ct);
                 if (FusionJson.L(refresh.RootElement, "errno") != 0)
                     _logger.LogWarning("FUSION 99FOOD - renovação do auth_token recusada. errno={Errno}; errmsg={Errmsg}.", FusionJson.L(refresh.RootElement, "errno"), FusionJson.S(refresh.RootElement, "errmsg"));
             }
 
-            using var doc = await LerAsync("/v1/auth/authtoken/get" + query, ct);
+            using var doc = await GetJsonAsync("/v1/auth/authtoken/get" + query, ct);
             var root = doc.RootElement;
-            var token = root.TryGetProperty("data", out var data) ? FusionJson.S(data, "auth_token") : "";
+            var token = root.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Object ? FusionJson.S(data, "auth_token") : "";
             if (FusionJson.L(root, "errno") != 0 || token.Length == 0)
             {
                 _logger.LogWarning("FUSION 99FOOD - auth_token não obtido. errno={Errno}; errmsg={Errmsg}.", FusionJson.L(root, "errno"), FusionJson.S(root, "errmsg"));
@@ -53,7 +53,7 @@ public sealed class Food99AuthService
             }
 
             _repo.SaveFood99Token(token, FusionJson.Unix(FusionJson.L(data, "token_expiration_time")) ?? DateTime.Now.AddHours(1));
-            _logger.LogInformation("FUSION 99FOOD - auth_token {Acao} e salvo.", renovar ? "renovado" : "obtido");
+            _logger.LogInformation("FUSION 99FOOD - auth_token {Acao} e salvo.", refreshFirst ? "renovado" : "obtido");
             return token;
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException || (ex is TaskCanceledException && !ct.IsCancellationRequested))
@@ -63,7 +63,7 @@ public sealed class Food99AuthService
         }
     }
 
-    private async Task<JsonDocument> LerAsync(string path, CancellationToken ct)
+    private async Task<JsonDocument> GetJsonAsync(string path, CancellationToken ct)
     {
         using var resp = await _http.GetAsync(_baseUrl + path, ct);
         resp.EnsureSuccessStatusCode();

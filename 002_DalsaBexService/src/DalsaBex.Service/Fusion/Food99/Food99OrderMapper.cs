@@ -43,17 +43,17 @@ public static class Food99OrderMapper
             var cupom = 0m;
             if (price.TryGetProperty("others_fees", out var fees) && fees.ValueKind == JsonValueKind.Object)
             {
-                taxas = Reais(fees, "service_price") + Reais(fees, "small_order_price") + Reais(fees, "total_tip_money");
-                cupom = Reais(fees, "coupon_discount");
+                taxas = FromCents(fees, "service_price") + FromCents(fees, "small_order_price") + FromCents(fees, "total_tip_money");
+                cupom = FromCents(fees, "coupon_discount");
             }
 
-            order["totalProdutos"] = Reais(price, "order_price");
-            order["ValorEntrega"] = Reais(price, "delivery_price");
+            order["totalProdutos"] = FromCents(price, "order_price");
+            order["ValorEntrega"] = FromCents(price, "delivery_price");
             order["taxasExtras"] = taxas;
-            order["Desconto"] = Reais(price, "items_discount") + Reais(price, "delivery_discount") + cupom;
-            total = Reais(price, "real_pay_price");
+            order["Desconto"] = FromCents(price, "items_discount") + FromCents(price, "delivery_discount") + cupom;
+            total = FromCents(price, "real_pay_price");
             order["TotalPedido"] = total;
-            aPagar = Reais(price, "customer_need_paying_money");
+            aPagar = FromCents(price, "customer_need_paying_money");
         }
 
         var items = new List<Dictionary<string, object?>>();
@@ -72,8 +72,8 @@ public static class Food99OrderMapper
                     ["productId"] = itemId,
                     ["name"] = FusionJson.S(it, "name"),
                     ["quantity"] = FusionJson.D(it, "amount"),
-                    ["unitPrice"] = Reais(it, "sku_price"),
-                    ["totalPrice"] = Reais(it, "total_price"),
+                    ["unitPrice"] = FromCents(it, "sku_price"),
+                    ["totalPrice"] = FromCents(it, "total_price"),
                     ["externalCode"] = FusionJson.S(it, "app_external_id"),
                     ["observacao"] = FusionJson.S(it, "remark"),
                     ["itemIndex"] = idx
@@ -92,7 +92,7 @@ public static class Food99OrderMapper
                             ["itemId"] = itemId,
                             ["name"] = FusionJson.S(sub, "name"),
                             ["quantity"] = FusionJson.D(sub, "amount"),
-                            ["price"] = Reais(sub, "sku_price"),
+                            ["price"] = FromCents(sub, "sku_price"),
                             ["id_option"] = FusionJson.S(sub, "app_item_id"),
                             ["parentOptionId"] = "",
                             ["type_option"] = "OPTION",
@@ -146,5 +146,5 @@ public static class Food99OrderMapper
         return (order, items, toppings, payments, extra);
     }
 
-    private static decimal Reais(JsonElement e, string name) => FusionJson.D(e, name) / 100m;
+    private static decimal FromCents(JsonElement e, string name) => FusionJson.D(e, name) / 100m;
 }

@@ -9,18 +9,18 @@ public sealed class Food99QueueClient
 {
     private readonly HttpClient _http;
     private readonly CloudClientSettingsService _settingsService;
-    private readonly string _filaUrl;
+    private readonly string _queueUrl;
 
     public Food99QueueClient(HttpClient http, CloudClientSettingsService settingsService, IConfiguration configuration)
     {
         _http = http;
         _settingsService = settingsService;
-        _filaUrl = configuration["DalsaBex:Food99FilaUrl"] ?? "https://cloud.vallaza.com.br/api/food99_fila.php";
+        _queueUrl = configuration["DalsaBex:Food99FilaUrl"] ?? "https://cloud.vallaza.com.br/api/food99_fila.php";
     }
 
     public async Task<JsonDocument?> GetPendingAsync(string queueKey, CancellationToken ct)
     {
-        using var req = await CriarAsync(HttpMethod.Get, _filaUrl + "?chave=" + Uri.EscapeDataString(queueKey));
+        using var req = await CreateRequestAsync(HttpMethod.Get, _queueUrl + "?chave=" + Uri.EscapeDataString(queueKey));
         using var resp = await _http.SendAsync(req, ct);
         var body = await resp.Content.ReadAsStringAsync(ct);
         return string.IsNullOrWhiteSpace(body) ? null : JsonDocument.Parse(body);
@@ -28,7 +28,7 @@ public sealed class Food99QueueClient
 
     public async Task<bool> AckAsync(string eventId, string queueKey, CancellationToken ct)
     {
-        using var req = await CriarAsync(HttpMethod.Post, _filaUrl);
+        using var req = await CreateRequestAsync(HttpMethod.Post, _queueUrl);
         req.Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["chave"] = queueKey, ["id"] = eventId });
         using var resp = await _http.SendAsync(req, ct);
         if (!resp.IsSuccessStatusCode) return false;
@@ -36,7 +36,7 @@ public sealed class Food99QueueClient
         return FusionJson.L(doc.RootElement, "errno") == 0;
     }
 
-    private async Task<HttpRequestMessage> CriarAsync(HttpMethod method, string url)
+    private async Task<HttpRequestMessage> CreateRequestAsync(HttpMethod method, string url)
     {
         var settings = await _settingsService.CarregarAsync();
         var req = new HttpRequestMessage(method, url);

@@ -6,7 +6,7 @@ namespace DalsaBex.Service.Fusion.Food99;
 /// </summary>
 public sealed class Food99TokenMaintenanceWorker : BackgroundService
 {
-    private static readonly TimeSpan Intervalo = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan Interval = TimeSpan.FromMinutes(5);
 
     private readonly FusionRepository _repo;
     private readonly Food99AuthService _auth;
@@ -37,7 +37,7 @@ public sealed class Food99TokenMaintenanceWorker : BackgroundService
                     _logger.LogError(ex, "FUSION 99FOOD - erro na manutenção do token.");
                 }
 
-                await Task.Delay(Intervalo, stoppingToken);
+                await Task.Delay(Interval, stoppingToken);
             }
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
