@@ -1,9 +1,9 @@
-// Stand-in for Windows DPAPI (System.Security.Cryptography.ProtectedData), compiled into
-// DalsaBex.App and DalsaBex.Service only when they are not built on Windows.
-// Data is protected with AES-CBC and HMAC-SHA256 under a random key kept in a file:
+// Stand-in do DPAPI do Windows (System.Security.Cryptography.ProtectedData), compilado no
+// DalsaBex.App e no DalsaBex.Service só quando não são compilados no Windows.
+// Os dados são protegidos com AES-CBC e HMAC-SHA256 sob uma chave aleatória guardada em arquivo:
 // LocalMachine: CommonApplicationData/VallaZa/DalsaBex/.dpapi-maquina.key
-// CurrentUser:  the user's ApplicationData/DalsaBex/.dpapi-usuario.key
-// so that each program reads what the other protected on the same machine.
+// CurrentUser:  ApplicationData/DalsaBex/.dpapi-usuario.key do usuário
+// para que cada programa leia o que o outro protegeu na mesma máquina.
 namespace System.Security.Cryptography;
 
 public enum DataProtectionScope

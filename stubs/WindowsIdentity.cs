@@ -1,7 +1,7 @@
-// Stand-in for System.Security.Principal.WindowsIdentity (Windows accounts), compiled into
-// DalsaBex.Service only when it is not built on Windows, where the framework's type throws
-// PlatformNotSupportedException. It is the account that runs the process, never LocalSystem, so
-// DFeCertificateService searches that account's own certificate store. Only the members it calls.
+// Stand-in do System.Security.Principal.WindowsIdentity (contas do Windows), compilado no
+// DalsaBex.Service só quando não é compilado no Windows, onde o tipo do framework lança
+// PlatformNotSupportedException. É a conta que executa o processo, nunca LocalSystem, então o
+// DFeCertificateService procura no repositório de certificados dessa própria conta. Só os membros que ele chama.
 using Microsoft.Win32.SafeHandles;
 
 namespace System.Security.Principal;
@@ -15,10 +15,10 @@ internal sealed class WindowsIdentity : IDisposable
     public bool IsSystem => false;
 
     public static T RunImpersonated<T>(SafeAccessTokenHandle safeAccessTokenHandle, Func<T> func)
-        => throw new PlatformNotSupportedException("Impersonation needs Windows.");
+        => throw new PlatformNotSupportedException("A personificação exige o Windows.");
 
     public static Task<T> RunImpersonatedAsync<T>(SafeAccessTokenHandle safeAccessTokenHandle, Func<Task<T>> func)
-        => throw new PlatformNotSupportedException("Impersonation needs Windows.");
+        => throw new PlatformNotSupportedException("A personificação exige o Windows.");
 
     public void Dispose()
     {

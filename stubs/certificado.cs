@@ -1,8 +1,8 @@
-// Test e-CNPJ for runs off Windows (stands in for the company's A1 certificate installed in Windows'
-// "Personal" store): a self-signed RSA certificate with its private key, the CNPJ in its subject as
-// ICP-Brasil writes it ("CN=RAZAO:CNPJ"), put in the current user's personal store (X509Store My /
-// CurrentUser), where DFeCertificateService looks. A previous one with the same subject is replaced.
-// Use: dotnet run stubs/certificado.cs -- "RAZAO SOCIAL" CNPJ
+// e-CNPJ de teste para execuções fora do Windows (no lugar do certificado A1 da empresa instalado no repositório
+// "Pessoal" do Windows): um certificado RSA autoassinado com a chave privada, o CNPJ no subject como a
+// ICP-Brasil o escreve ("CN=RAZAO:CNPJ"), colocado no repositório pessoal do usuário atual (X509Store My /
+// CurrentUser), onde o DFeCertificateService procura. Um anterior com o mesmo subject é substituído.
+// Uso: dotnet run stubs/certificado.cs -- "RAZAO SOCIAL" CNPJ
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 

@@ -1,4 +1,4 @@
-// In-memory state of the stand-in server (Program.cs says what it stands in for). Guarded by lock(Estado).
+// Estado em memória do servidor stand-in (o Program.cs diz o que ele substitui). Protegido por lock(Estado).
 using System.Text.Json.Nodes;
 
 namespace DalsaBex.Stubs.Server;
@@ -12,16 +12,16 @@ public sealed class Estado(string pasta, long limiteGratuito, TimeSpan esperaSef
     public readonly Dictionary<string, Inst> Insts = new();
     public readonly Dictionary<string, Conta> Contas = new();
     public readonly List<Food99Evento> Food99Fila = new();
-    public readonly Dictionary<string, List<DfeDoc>> Dfe = new();      // interested CNPJ -> documents in NSU order
-    public readonly Dictionary<string, DateTime> Dfe137 = new();       // CNPJ -> when a distNSU last got 137
-    public readonly Dictionary<string, NFe> NFes = new();              // chNFe -> NF-e given by a test
-    public readonly HashSet<string> Eventos = new();                   // chNFe|tpEvento|nSeqEvento accepted
+    public readonly Dictionary<string, List<DfeDoc>> Dfe = new();      // CNPJ interessado -> documentos na ordem do NSU
+    public readonly Dictionary<string, DateTime> Dfe137 = new();       // CNPJ -> quando um distNSU recebeu 137 pela última vez
+    public readonly Dictionary<string, NFe> NFes = new();              // chNFe -> NF-e entregue por um teste
+    public readonly HashSet<string> Eventos = new();                   // chNFe|tpEvento|nSeqEvento aceitos
     public readonly Dictionary<string, string> IfoodCodigos = new();   // authorizationCode -> verifier
-    public readonly Dictionary<string, DateTime> IfoodTokens = new();  // accessToken -> expiry
+    public readonly Dictionary<string, DateTime> IfoodTokens = new();  // accessToken -> expiração
     public readonly HashSet<string> IfoodRefresh = new();
     public readonly Dictionary<string, JsonNode> IfoodPedidos = new();
-    public readonly List<JsonObject> IfoodEventos = new();             // not acknowledged yet
-    public readonly HashSet<string> Food99Lojas = new();               // app_shop_id authorized by a test
+    public readonly List<JsonObject> IfoodEventos = new();             // ainda sem acknowledgment
+    public readonly HashSet<string> Food99Lojas = new();               // app_shop_id autorizado por um teste
     public readonly Dictionary<string, (string Loja, DateTime Expira)> Food99Tokens = new();
     public readonly Dictionary<string, JsonNode> Food99Pedidos = new();
 }
@@ -30,7 +30,7 @@ public sealed class Inst { public string Id = "", Token = "", Cnpj = "", Status 
 
 public sealed class Conta
 {
-    public string Plano = "GRATUITO"; // the free plan, unpaid; only /_teste/plano sets a paid one
+    public string Plano = "GRATUITO"; // o plano gratuito, não pago; só /_teste/plano define um pago
     public long Limite;
     public readonly Dictionary<string, Arq> Arquivos = new();
     public readonly List<Notif> Notificacoes = new();
@@ -40,7 +40,7 @@ public sealed class Conta
 public sealed record Arq(string Nome, long Tamanho, DateTime Data, string Sha256, string Caminho);
 public sealed class Notif { public long Id; public string Titulo = "", Mensagem = "", Nivel = "INFO"; public bool Lida; }
 public sealed record DfeDoc(long Nsu, string Schema, string Xml, string Chave);
-public sealed class NFe { public string Dest = "", Proc = ""; public bool Liberada; } // Liberada: after ciência / confirmação
+public sealed class NFe { public string Dest = "", Proc = ""; public bool Liberada; } // Liberada: após ciência / confirmação
 
 public sealed record Food99Evento(long Id, string Chave, string Tipo, string OrderId, JsonNode Payload, long Timestamp)
 {

@@ -1,7 +1,7 @@
-// Stand-in for the iFood merchant API (OAuth token by authorization code or refresh token, events polling,
-// acknowledgment, order detail) and the 99Food open API (auth token get / refresh, order detail), after their
-// public documentation. Authorizations, orders and events exist only when a test gives them (/_teste/ifood/...,
-// /_teste/food99/...); acknowledged events are not returned again.
+// Stand-in da API merchant do iFood (token OAuth por código de autorização ou refresh token, polling de eventos,
+// acknowledgment, detalhe do pedido) e da open API do 99Food (auth token get / refresh, detalhe do pedido), conforme a
+// documentação pública delas. Autorizações, pedidos e eventos só existem quando um teste os entrega (/_teste/ifood/...,
+// /_teste/food99/...); eventos já confirmados (acknowledgment) não são devolvidos de novo.
 using System.Text.Json.Nodes;
 
 namespace DalsaBex.Stubs.Server;
@@ -54,7 +54,7 @@ public static class Food
             lock (st) return !Bearer(r) ? IfoodErro(401, "token inválido ou expirado") : st.IfoodPedidos.TryGetValue(id, out var p) ? Results.Json(p) : IfoodErro(404, "pedido não encontrado");
         });
 
-        // The merchant authorizes the app in the partner portal: an authorization code with its verifier (single use).
+        // O lojista autoriza o app no portal do parceiro: um código de autorização com seu verifier (uso único).
         teste.MapPost("/ifood/autorizar", () =>
         {
             lock (st)

@@ -1,10 +1,10 @@
-// Stand-in, for runs and tests off Windows / without internet, for the outside servers DalsaBex calls:
-//  - the DalsaBex cloud API (/api/ativar.php ... cadastro_open.php) and its 99Food event queue (this file)
-//  - SEFAZ NFeDistribuicaoDFe and NFeRecepcaoEvento4, SOAP 1.2 (Sefaz.cs)
-//  - the iFood merchant API and the 99Food open API (Food.cs)
-// Listens on 127.0.0.1 only: dotnet run --project stubs/DalsaBex.Stubs.Server -- --Port 5080 --ApiKey KEY
-// Nothing is granted by itself: installations start PENDENTE on the free plan (GRATUITO, unpaid); only the
-// admin calls under /_teste/ (same X-VALLAZA-API-KEY) approve them, set plans, add notices, NF-e, orders, events.
+// Stand-in, para execuções e testes fora do Windows / sem internet, dos servidores de fora que o DalsaBex chama:
+//  - a API de nuvem do DalsaBex (/api/ativar.php ... cadastro_open.php) e sua fila de eventos 99Food (este arquivo)
+//  - SEFAZ NFeDistribuicaoDFe e NFeRecepcaoEvento4, SOAP 1.2 (Sefaz.cs)
+//  - a API merchant do iFood e a open API do 99Food (Food.cs)
+// Escuta só em 127.0.0.1: dotnet run --project stubs/DalsaBex.Stubs.Server -- --Port 5080 --ApiKey KEY
+// Nada é concedido sozinho: as instalações começam PENDENTE no plano gratuito (GRATUITO, não pago); só as
+// chamadas de administração em /_teste/ (mesma X-VALLAZA-API-KEY) as aprovam, definem planos, criam avisos, NF-e, pedidos, eventos.
 using System.Net;
 using System.Security.Cryptography;
 using DalsaBex.Stubs.Server;
@@ -24,7 +24,7 @@ if (Directory.Exists(st.Pasta)) Directory.Delete(st.Pasta, true);
 IResult J(object o, int code = 200) => Results.Json(o, statusCode: code);
 IResult Erro(int code, string erro, string? status = null) => J(new { ok = false, erro, status }, code);
 bool ChaveOk(HttpRequest r) => r.Headers["X-VALLAZA-API-KEY"] == apiKey;
-// API key and the installation's headers (CNPJ, id, token).
+// API key e os cabeçalhos da instalação (CNPJ, id, token).
 IResult? Cred(HttpRequest r, out (string Cnpj, string Id, string Tok) c)
 {
     c = (Util.Digitos(r.Headers["X-VALLAZA-CNPJ"]), r.Headers["X-VALLAZA-INSTALL-ID"].ToString(), r.Headers["X-VALLAZA-INSTALL-TOKEN"].ToString());
@@ -32,7 +32,7 @@ IResult? Cred(HttpRequest r, out (string Cnpj, string Id, string Tok) c)
 }
 async Task<IFormCollection?> Form(HttpRequest r) => r.HasFormContentType ? await r.ReadFormAsync() : null;
 
-// API key and installation credentials; aprovada: the installation must be APROVADA. Call under lock(st).
+// API key e credenciais da instalação; aprovada: a instalação precisa estar APROVADA. Chamar sob lock(st).
 IResult? Autenticar(HttpRequest r, bool aprovada, out Inst inst, out Conta conta)
 {
     inst = null!; conta = null!;
@@ -44,7 +44,7 @@ IResult? Autenticar(HttpRequest r, bool aprovada, out Inst inst, out Conta conta
     return null;
 }
 
-// ativar.php / cadastro_open.php: registers the installation (PENDENTE) and the CNPJ's account (GRATUITO).
+// ativar.php / cadastro_open.php: registra a instalação (PENDENTE) e a conta do CNPJ (GRATUITO).
 IResult Registrar(HttpRequest r)
 {
     if (Cred(r, out var cr) is { } e) return e;
@@ -54,7 +54,7 @@ IResult Registrar(HttpRequest r)
         if (st.Insts.TryGetValue(id, out var i) && (i.Token != tok || (i.Cnpj != cnpj && i.Status != "PENDENTE")))
             return Erro(403, i.Token != tok ? "Token da instalação inválido." : "Instalação vinculada a outro CNPJ.");
         var criada = !st.Contas.ContainsKey(cnpj);
-        // The plan asked for in cadastro_open.php (plano_mb) is never granted here.
+        // O plano pedido no cadastro_open.php (plano_mb) nunca é concedido aqui.
         var c = criada ? st.Contas[cnpj] = new Conta { Limite = st.LimiteGratuito } : st.Contas[cnpj];
         i ??= st.Insts[id] = new Inst { Id = id, Token = tok };
         i.Cnpj = cnpj;
@@ -127,7 +127,7 @@ api.MapPost("/notificacao_lida.php", async (HttpRequest r) =>
         return J(new { ok = true });
     }
 });
-// 99Food event queue kept by the cloud: GET ?chave= lists the shop's queue (key of 64 characters), POST chave+id acknowledges.
+// Fila de eventos 99Food mantida pela nuvem: GET ?chave= lista a fila da loja (chave de 64 caracteres), POST chave+id confirma (acknowledge).
 api.MapMethods("/food99_fila.php", ["GET", "POST"], async (HttpRequest r) =>
 {
     if (!ChaveOk(r)) return J(new { errno = 401, errmsg = "API key inválida." }, 401);
@@ -146,7 +146,7 @@ api.MapMethods("/food99_fila.php", ["GET", "POST"], async (HttpRequest r) =>
     }
 });
 
-// Admin calls for tests (same API key).
+// Chamadas de administração para os testes (mesma API key).
 var teste = app.MapGroup("/_teste").AddEndpointFilter(async (ctx, next) => ChaveOk(ctx.HttpContext.Request) ? await next(ctx) : Erro(401, "API key inválida."));
 teste.MapPost("/aprovar", (string cnpj, string? status) =>
 {

@@ -1,7 +1,7 @@
-// Stand-in for SEFAZ's NF-e web services (Ambiente Nacional, SOAP 1.2), after the public NF-e manuals:
-// NFeDistribuicaoDFe (nfeDistDFeInteresse: distNSU, consNSU, consChNFe) and NFeRecepcaoEvento4 (manifestação do
-// destinatário). NF-e are given by a test (POST /_teste/sefaz/nfe with the procNFe XML); each is distributed to its
-// destinatário as resNFe until a ciência / confirmação is accepted, then the full procNFe gets a new NSU.
+// Stand-in dos web services da NF-e da SEFAZ (Ambiente Nacional, SOAP 1.2), conforme os manuais públicos da NF-e:
+// NFeDistribuicaoDFe (nfeDistDFeInteresse: distNSU, consNSU, consChNFe) e NFeRecepcaoEvento4 (manifestação do
+// destinatário). As NF-e são entregues por um teste (POST /_teste/sefaz/nfe com o XML procNFe); cada uma é distribuída ao
+// seu destinatário como resNFe até uma ciência / confirmação ser aceita; então o procNFe completo recebe um novo NSU.
 using System.IO.Compression;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -81,7 +81,7 @@ public static class Sefaz
                     var ult = Math.Min(max, long.TryParse(V(dn, "ultNSU"), out var u) ? u : 0);
                     var docs = lista.Where(d => d.Nsu > ult).Take(50).ToArray();
                     if (docs.Length > 0) return Ret(138, "Documento localizado", docs[^1].Nsu, max, docs);
-                    // After a 137, asking again within the wait (SefazEsperaMinutos) with nothing new is "consumo indevido".
+                    // Depois de um 137, perguntar de novo dentro da espera (SefazEsperaMinutos) sem nada novo é "consumo indevido".
                     if (st.Dfe137.TryGetValue(cnpj, out var t) && DateTime.Now - t < st.EsperaSefaz)
                         return Ret(656, "Rejeição: Consumo Indevido (Deverá ser aguardado 1 hora para efetuar nova solicitação caso não existam mais documentos a serem pesquisados. Tente após 1 hora)", ult, max);
                     st.Dfe137[cnpj] = DateTime.Now;
@@ -140,7 +140,7 @@ public static class Sefaz
             E("CNPJDest", cnpj), E("dhRegEvento", Agora), r.Prot is null ? null : E("nProt", r.Prot)));
     }
 
-    // The event's XML-DSig: one reference to #Id, RSA over the certificate in KeyInfo, whose subject holds the author's CNPJ base.
+    // A XML-DSig do evento: uma referência a #Id, RSA sobre o certificado no KeyInfo, cujo subject contém o CNPJ base do autor.
     static (int, string)? Assinatura(string eventoXml, string id, string cnpj)
     {
         try

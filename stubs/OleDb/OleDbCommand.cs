@@ -1,7 +1,7 @@
-// Stand-in for System.Data.OleDb.OleDbCommand (Jet / Access OLE DB, Windows only), compiled into
-// DalsaBex.Service only when it is not built on Windows. Runs the Jet SQL on the SQLite file of its
-// OleDbConnection: "SELECT TOP n ..." becomes "SELECT ... LIMIT n", each "?" outside a quoted text is
-// bound to the next parameter in order; [names] are understood by SQLite as they are.
+// Stand-in do System.Data.OleDb.OleDbCommand (Jet / Access OLE DB, só Windows), compilado no
+// DalsaBex.Service só quando não é compilado no Windows. Executa o SQL Jet no arquivo SQLite da sua
+// OleDbConnection: "SELECT TOP n ..." vira "SELECT ... LIMIT n", cada "?" fora de texto entre aspas é
+// ligado ao próximo parâmetro, na ordem; os [nomes] o SQLite entende como estão.
 using System.Data.Common;
 using System.Text;
 using System.Text.RegularExpressions;

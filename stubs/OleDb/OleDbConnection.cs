@@ -1,7 +1,7 @@
-// Stand-in for System.Data.OleDb (the Jet / Access OLE DB provider, Windows only), compiled into
-// DalsaBex.Service only when it is not built on Windows. Only the members the service calls.
-// The "Data Source" of the Jet connection string is opened as a SQLite file with Microsoft.Data.Sqlite
-// (the .mdb files are SQLite files on these machines); OleDbCommand turns the Jet SQL into SQLite's.
+// Stand-in do System.Data.OleDb (o provedor Jet / Access OLE DB, só Windows), compilado no
+// DalsaBex.Service só quando não é compilado no Windows. Só os membros que o serviço chama.
+// O "Data Source" da connection string Jet é aberto como arquivo SQLite com o Microsoft.Data.Sqlite
+// (os arquivos .mdb são arquivos SQLite nessas máquinas); o OleDbCommand converte o SQL Jet para o do SQLite.
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
 
@@ -37,7 +37,7 @@ public sealed class OleDbConnection : IDisposable, IAsyncDisposable
     public DataTable GetOleDbSchemaTable(Guid schema, object?[]? restrictions)
     {
         if (schema != OleDbSchemaGuid.Tables)
-            throw new NotSupportedException("Only OleDbSchemaGuid.Tables is available off Windows.");
+            throw new NotSupportedException("Fora do Windows só OleDbSchemaGuid.Tables está disponível.");
 
         var nome = restrictions?.ElementAtOrDefault(2) as string;
         var tipo = restrictions?.ElementAtOrDefault(3) as string;

@@ -1,5 +1,5 @@
-// Stand-in for System.Data.OleDb parameters (Jet / Access OLE DB, Windows only), compiled into
-// DalsaBex.Service only when it is not built on Windows. OleDbCommand binds them in order to the "?"s.
+// Stand-in dos parâmetros do System.Data.OleDb (Jet / Access OLE DB, só Windows), compilado no
+// DalsaBex.Service só quando não é compilado no Windows. O OleDbCommand os liga, na ordem, aos "?".
 namespace System.Data.OleDb;
 
 public enum OleDbType
@@ -13,7 +13,7 @@ public enum OleDbType
     LongVarWChar = 203
 }
 
-// Only the type and the value: Jet binds parameters by position, so their names and sizes are not kept.
+// Só o tipo e o valor: o Jet liga os parâmetros pela posição, então nomes e tamanhos não são guardados.
 public sealed class OleDbParameter
 {
     public OleDbType OleDbType { get; set; }
