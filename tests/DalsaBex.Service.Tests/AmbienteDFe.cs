@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -15,38 +13,16 @@ using MySqlConnector;
 
 namespace DalsaBex.Service.Tests;
 
-/// <summary>SEFAZ de teste: HttpListener em 127.0.0.1 que grava os pedidos e responde pelo Responder do teste.</summary>
+/// <summary>SEFAZ de teste: o ServidorHttpLocal com os pedidos em XML, respondidos pelo Responder do teste.</summary>
 public sealed class SefazLocal : IDisposable
 {
-    private readonly HttpListener _http = new();
-    public readonly List<(string Caminho, string ContentType, XDocument Corpo)> Pedidos = new();
+    private readonly ServidorHttpLocal _http;
     public Func<string, XDocument, string> Responder = (_, _) => throw new InvalidOperationException("sem resposta");
-    public string Url { get; }
+    public List<(string Caminho, string ContentType, XDocument Corpo)> Pedidos =>
+        _http.Recebidas.Select(r => (r.Caminho.Trim('/'), r.Cabecalhos["Content-Type"] ?? "", XDocument.Parse(r.Texto))).ToList();
+    public string Url => _http.Url + "/";
 
-    public SefazLocal()
-    {
-        var livre = new TcpListener(IPAddress.Loopback, 0);
-        livre.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)livre.LocalEndpoint).Port}/";
-        livre.Stop();
-        _http.Prefixes.Add(Url);
-        _http.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_http.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _http.GetContextAsync(); } catch { return; }
-                var corpo = XDocument.Parse(await new StreamReader(ctx.Request.InputStream).ReadToEndAsync());
-                var caminho = ctx.Request.Url!.AbsolutePath.Trim('/');
-                lock (Pedidos) Pedidos.Add((caminho, ctx.Request.ContentType ?? "", corpo));
-                var resposta = Encoding.UTF8.GetBytes(Responder(caminho, corpo));
-                ctx.Response.ContentType = "application/soap+xml; charset=utf-8";
-                await ctx.Response.OutputStream.WriteAsync(resposta);
-                ctx.Response.Close();
-            }
-        });
-    }
+    public SefazLocal() => _http = new ServidorHttpLocal(r => (200, Responder(r.Caminho.Trim('/'), XDocument.Parse(r.Texto))));
 
     public static string V(XContainer x, string nome) => x.Descendants().First(e => e.Name.LocalName == nome).Value;
 
@@ -75,7 +51,7 @@ public sealed class SefazLocal : IDisposable
     public static string ProcNFe(string chave) =>
         $"<nfeProc xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"4.00\"><NFe><infNFe Id=\"NFe{chave}\" versao=\"4.00\"><ide><serie>1</serie><nNF>123</nNF><dhEmi>2026-12-01T10:00:00-03:00</dhEmi></ide><emit><CNPJ>99888777000166</CNPJ><xNome>Fornecedor Teste</xNome></emit><total><ICMSTot><vNF>150.00</vNF></ICMSTot></total></infNFe></NFe></nfeProc>";
 
-    public void Dispose() => _http.Close();
+    public void Dispose() => _http.Dispose();
 }
 
 /// <summary>

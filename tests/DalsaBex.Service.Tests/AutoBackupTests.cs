@@ -174,7 +174,7 @@ INSERT INTO AutoBackupEstado VALUES ('BANCO', @t, @s, @e);", estado);
     public async Task Backup_de_XML_so_no_plano_pago_com_as_NFe_das_subpastas(string plano)
     {
         using var pasta = new PastaDalsaBexIsolada();
-        using var nuvem = new ServidorHttpLocal(caminho => caminho == "/api/status.php"
+        using var nuvem = new ServidorHttpLocal(r => r.Caminho == "/api/status.php"
             ? (200, $"{{\"ok\":true,\"plano\":\"{plano}\"}}")
             : (404, "{}"));
         var xml = Directory.CreateDirectory(Path.Combine(pasta.Temp, "xml", "2026-12")).Parent!.FullName;
@@ -196,7 +196,7 @@ INSERT INTO AutoBackupEstado VALUES ('BANCO', @t, @s, @e);", estado);
             IncluirNFCe = false
         });
 
-        using var servicos = PastaDalsaBexIsolada.Montar(nuvem.Url);
+        using var servicos = PastaDalsaBexIsolada.Montar(nuvem.Url + "/api");
         await servicos.GetRequiredService<CloudClientSettingsService>()
             .GarantirAsync(servicos.GetRequiredService<IConfiguration>());
         await RodarCicloAsync(servicos, "XML");

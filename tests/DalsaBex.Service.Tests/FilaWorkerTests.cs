@@ -24,7 +24,7 @@ public class FilaWorkerTests
         int respostaUpload, string statusEsperado, string tentativasEsperadas)
     {
         using var pasta = new PastaDalsaBexIsolada();
-        using var nuvem = new ServidorHttpLocal(caminho => caminho switch
+        using var nuvem = new ServidorHttpLocal(r => r.Caminho switch
         {
             "/api/ativar.php" => (200, "{\"ok\":true,\"status\":\"PENDENTE\",\"conta_criada\":true}"),
             "/api/status_ativacao.php" => (200, "{\"ok\":true,\"status\":\"aprovada\"}"),
@@ -43,7 +43,7 @@ public class FilaWorkerTests
         // Ainda sendo gravado: fica para um próximo ciclo.
         CriarZip(pasta.Temp, "gravando_agora.zip", "outro");
 
-        using var servicos = PastaDalsaBexIsolada.Montar(nuvem.Url);
+        using var servicos = PastaDalsaBexIsolada.Montar(nuvem.Url + "/api");
         var worker = servicos.GetRequiredService<Worker>();
         await worker.StartAsync(default);
         try

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using DalsaBex.Service;
 using DalsaBex.Service.Fusion;
@@ -12,53 +9,6 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace DalsaBex.Service.Tests;
-
-// Servidor HTTP local (iFood, 99Food e a fila da nuvem) que registra cada chamada.
-internal sealed class ServidorFake : IDisposable
-{
-    private readonly HttpListener _listener = new();
-    private readonly Func<string, string, string, (int Status, string Body)> _responder;
-    public List<(string Url, string Corpo, string Auth, string ApiKey)> Chamadas { get; } = new();
-    public string Url { get; }
-
-    public ServidorFake(Func<string, string, string, (int, string)> responder)
-    {
-        _responder = responder;
-        var tcp = new TcpListener(IPAddress.Loopback, 0);
-        tcp.Start();
-        var porta = ((IPEndPoint)tcp.LocalEndpoint).Port;
-        tcp.Stop();
-        Url = $"http://127.0.0.1:{porta}";
-        _listener.Prefixes.Add(Url + "/");
-        _listener.Start();
-        _ = Task.Run(AtenderAsync);
-    }
-
-    private async Task AtenderAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); } catch { return; }
-            var corpo = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
-            var url = ctx.Request.Url!.PathAndQuery;
-            (int status, string body) resposta;
-            lock (Chamadas)
-            {
-                Chamadas.Add((url, corpo, ctx.Request.Headers["Authorization"] ?? "", ctx.Request.Headers["X-VALLAZA-API-KEY"] ?? ""));
-                resposta = _responder(ctx.Request.HttpMethod, url, corpo);
-            }
-            ctx.Response.StatusCode = resposta.status;
-            var bytes = Encoding.UTF8.GetBytes(resposta.body);
-            await ctx.Response.OutputStream.WriteAsync(bytes);
-            ctx.Response.Close();
-        }
-    }
-
-    public int Contar(string trecho) { lock (Chamadas) return Chamadas.Count(c => c.Url.Contains(trecho)); }
-
-    public void Dispose() => _listener.Close();
-}
 
 [Collection("PastaCompartilhada")]
 public sealed class FusionTests : IDisposable
@@ -146,9 +96,9 @@ public sealed class FusionTests : IDisposable
          "customer":{"name":"Maria","phone":{"number":"0800 123"}}}
         """;
 
-    private static Func<string, string, string, (int, string)> IfoodApi(Func<string, (int, string)>? token = null) => (metodo, url, corpo) => url switch
+    private static Func<RequisicaoRecebida, (int, string)> IfoodApi(Func<string, (int, string)>? token = null) => r => r.Url switch
     {
-        "/authentication/v1.0/oauth/token" => token?.Invoke(corpo) ?? (200, """{"accessToken":"tok-novo","refreshToken":"ref-novo","expiresIn":21600}"""),
+        "/authentication/v1.0/oauth/token" => token?.Invoke(r.Texto) ?? (200, """{"accessToken":"tok-novo","refreshToken":"ref-novo","expiresIn":21600}"""),
         "/order/v1.0/events:polling" => (200, """[{"id":"ev-1","orderId":"ped-1","fullCode":"PLACED","createdAt":"2026-12-10T12:00:00Z","merchantId":"m-1"}]"""),
         "/order/v1.0/orders/ped-1" => (200, PedidoIfood),
         "/order/v1.0/events/acknowledgment" => (202, ""),
@@ -158,20 +108,20 @@ public sealed class FusionTests : IDisposable
     [Fact]
     public async Task CicloIfood_ObtemTokenPeloCodigo_GravaPedidoEConfirmaEventos()
     {
-        using var api = new ServidorFake(IfoodApi());
+        using var api = new ServidorHttpLocal(IfoodApi());
         Auth("IFOOD", "", DateTime.Now.AddDays(-1), codigo: "cod-autorizacao", verificador: "verificador-1");
         var worker = Ifood(api.Url);
 
         await worker.RunCycleAsync(_repo.TryGetAuth("IFOOD")!, CancellationToken.None);
         await worker.RunCycleAsync(_repo.TryGetAuth("IFOOD")!, CancellationToken.None);
 
-        var token = api.Chamadas.Single(c => c.Url.Contains("oauth/token")).Corpo;
+        var token = api.Recebidas.Single(c => c.Url.Contains("oauth/token")).Texto;
         Assert.Contains("grantType=authorization_code", token);
         Assert.Contains("authorizationCode=cod-autorizacao", token);
         Assert.Contains("authorizationCodeVerifier=verificador-1", token);
         Assert.Equal("tok-novo", Valor("SELECT accesstoken FROM tb_ifood_auth"));
         Assert.Equal("ref-novo", Valor("SELECT refreshtoken FROM tb_ifood_auth"));
-        Assert.All(api.Chamadas.Where(c => c.Url.StartsWith("/order")), c => Assert.Equal("Bearer tok-novo", c.Auth));
+        Assert.All(api.Recebidas.Where(c => c.Url.StartsWith("/order")), c => Assert.Equal("Bearer tok-novo", c.Cabecalhos["Authorization"]));
 
         Assert.Equal("NOVO PEDIDO|1|PLACED|1234", Valor("SELECT statusinterno || '|' || nivelstatus || '|' || status || '|' || pedidoifood FROM tb_ifood_orders WHERE orderId='ped-1' AND Plataforma='IFOOD'"));
         Assert.Equal("X-Burguer", Valor("SELECT name FROM tb_ifood_order_items"));
@@ -181,9 +131,9 @@ public sealed class FusionTests : IDisposable
 
         // O segundo ciclo só confirma o evento já gravado: sem novo token nem nova consulta do pedido.
         Assert.Equal(1, api.Contar("/orders/ped-1"));
-        var acks = api.Chamadas.Where(c => c.Url.EndsWith("acknowledgment")).ToList();
+        var acks = api.Recebidas.Where(c => c.Url.EndsWith("acknowledgment")).ToList();
         Assert.Equal(2, acks.Count);
-        Assert.All(acks, a => Assert.Equal("ev-1", JsonDocument.Parse(a.Corpo).RootElement[0].GetProperty("id").GetString()));
+        Assert.All(acks, a => Assert.Equal("ev-1", JsonDocument.Parse(a.Texto).RootElement[0].GetProperty("id").GetString()));
     }
 
     [Theory]
@@ -191,13 +141,13 @@ public sealed class FusionTests : IDisposable
     [InlineData(401, "")]
     public async Task TokenIfoodVencido_RenovaPeloRefreshToken_OuDevolveVazioSeRecusado(int status, string esperado)
     {
-        using var api = new ServidorFake(IfoodApi(_ => (status, status == 200 ? """{"accessToken":"tok-novo","expiresIn":21600}""" : """{"error":"invalid_grant"}""")));
+        using var api = new ServidorHttpLocal(IfoodApi(_ => (status, status == 200 ? """{"accessToken":"tok-novo","expiresIn":21600}""" : """{"error":"invalid_grant"}""")));
         Auth("IFOOD", "tok-velho", DateTime.Now.AddMinutes(-5), refreshToken: "ref-velho", codigo: "cod-usado", verificador: "v");
         var auth = new IfoodAuthService(new HttpClient(), _repo, Config(api.Url), NullLogger<IfoodAuthService>.Instance);
 
         Assert.Equal(esperado, await auth.EnsureTokenAsync(_repo.TryGetAuth("IFOOD")!, CancellationToken.None));
 
-        var corpo = api.Chamadas.Single().Corpo;
+        var corpo = api.Recebidas.Single().Texto;
         Assert.Contains("grantType=refresh_token", corpo);
         Assert.Contains("refreshToken=ref-velho", corpo);
         Assert.Contains("clientId=IFOOD_CLIENT_ID_MODO_0", corpo);
@@ -208,12 +158,12 @@ public sealed class FusionTests : IDisposable
     [Fact]
     public async Task CicloIfood_SemTokenUtilizavel_NaoConsultaEventos()
     {
-        using var api = new ServidorFake(IfoodApi());
+        using var api = new ServidorHttpLocal(IfoodApi());
         Auth("IFOOD", "", DateTime.Now.AddDays(-1));
 
         await Ifood(api.Url).RunCycleAsync(_repo.TryGetAuth("IFOOD")!, CancellationToken.None);
 
-        Assert.Empty(api.Chamadas);
+        Assert.Empty(api.Recebidas);
     }
 
     private const string Detalhe99 = """
@@ -226,8 +176,9 @@ public sealed class FusionTests : IDisposable
                          "sub_item_list":[{"app_item_id":"b-1","name":"Borda","amount":1,"sku_price":0}]}]}}
         """;
 
-    private static Func<string, string, string, (int, string)> Food99Api(List<string> fila, Func<string, (int, string)>? detalhe = null) => (metodo, url, corpo) =>
+    private static Func<RequisicaoRecebida, (int, string)> Food99Api(List<string> fila, Func<string, (int, string)>? detalhe = null) => r =>
     {
+        var (metodo, url, corpo) = (r.Metodo, r.Url, r.Texto);
         if (url.StartsWith("/v1/auth/authtoken/get")) return (200, """{"errno":0,"errmsg":"ok","data":{"auth_token":"t99-novo","token_expiration_time":4102444800}}""");
         if (url.StartsWith("/v1/auth/authtoken/refresh")) return (200, """{"errno":0,"errmsg":"ok","data":true}""");
         if (url.StartsWith("/v1/order/order/detail")) return detalhe?.Invoke(url) ?? (200, """{"errno":0,"errmsg":"ok","time":1765368100,"data":""" + Detalhe99 + "}");
@@ -248,19 +199,19 @@ public sealed class FusionTests : IDisposable
     public async Task Ciclo99Food_BuscaDetalheGravaPedidoAplicaConfirmacaoEConfirmaNaFila()
     {
         var fila = new List<string> { Evento(1, "orderNew"), Evento(2, "orderConfirm") };
-        using var api = new ServidorFake(Food99Api(fila));
+        using var api = new ServidorHttpLocal(Food99Api(fila));
         Auth("99FOOD", "", DateTime.Now.AddDays(-1), usercode: "loja-1", verificador: Chave);
 
         await Food99(api.Url).RunCycleAsync(_repo.TryGetAuth("99FOOD")!, 10, CancellationToken.None);
 
         Assert.Empty(fila);
-        var get = api.Chamadas.Single(c => c.Url.StartsWith("/v1/auth/authtoken/get")).Url;
+        var get = api.Recebidas.Single(c => c.Url.StartsWith("/v1/auth/authtoken/get")).Url;
         Assert.Contains("app_shop_id=loja-1", get);
         Assert.Contains("app_id=FOOD99_APP_ID_MODO_0", get);
         Assert.Equal("t99-novo", Valor("SELECT accesstoken FROM tb_ifood_auth WHERE Plataforma='99FOOD'"));
-        Assert.Contains("auth_token=t99-novo&order_id=5764607801871631353", api.Chamadas.Single(c => c.Url.StartsWith("/v1/order/order/detail")).Url);
-        Assert.All(api.Chamadas.Where(c => c.Url.StartsWith("/api/")), c => Assert.Equal("chave-nuvem", c.ApiKey));
-        Assert.Contains("chave=" + Chave, api.Chamadas.First(c => c.Url.StartsWith("/api/")).Url);
+        Assert.Contains("auth_token=t99-novo&order_id=5764607801871631353", api.Recebidas.Single(c => c.Url.StartsWith("/v1/order/order/detail")).Url);
+        Assert.All(api.Recebidas.Where(c => c.Url.StartsWith("/api/")), c => Assert.Equal("chave-nuvem", c.Cabecalhos["X-VALLAZA-API-KEY"]));
+        Assert.Contains("chave=" + Chave, api.Recebidas.First(c => c.Url.StartsWith("/api/")).Url);
 
         Assert.Equal("200|CONFIRMADO|2|orderConfirm", Valor("SELECT status || '|' || statusinterno || '|' || nivelstatus || '|' || eventoLogistico FROM tb_ifood_orders WHERE orderId='5764607801871631353' AND Plataforma='99FOOD'"));
         Assert.Equal("Pizza", Valor("SELECT name FROM tb_ifood_order_items"));
@@ -271,7 +222,7 @@ public sealed class FusionTests : IDisposable
     public async Task Ciclo99Food_TokenRecusado_RenovaERepeteUmaVez()
     {
         var fila = new List<string> { Evento(1, "orderNew") };
-        using var api = new ServidorFake(Food99Api(fila, url => url.Contains("auth_token=t99-velho")
+        using var api = new ServidorHttpLocal(Food99Api(fila, url => url.Contains("auth_token=t99-velho")
             ? (200, """{"errno":10100,"errmsg":"auth_token inválido"}""")
             : (200, """{"errno":0,"errmsg":"ok","data":""" + Detalhe99 + "}")));
         Auth("99FOOD", "t99-velho", DateTime.Now.AddDays(1), usercode: "loja-1", verificador: Chave);
@@ -293,7 +244,7 @@ public sealed class FusionTests : IDisposable
             Evento(1, "orderReady"),
             Evento(2, "orderNew", ",\"order_info\":" + JsonDocument.Parse(Detalhe99).RootElement.GetProperty("order_info").GetRawText())
         };
-        using var api = new ServidorFake(Food99Api(fila, _ => (500, "")));
+        using var api = new ServidorHttpLocal(Food99Api(fila, _ => (500, "")));
         Auth("99FOOD", "t99", DateTime.Now.AddDays(1), usercode: "loja-1", verificador: Chave);
 
         await Food99(api.Url).RunCycleAsync(_repo.TryGetAuth("99FOOD")!, 10, CancellationToken.None);
@@ -334,7 +285,7 @@ public sealed class FusionTests : IDisposable
     [InlineData(false, false)]
     public async Task FusionWorker_SoSincronizaConectado(bool conectado, bool esperaChamadas)
     {
-        using var api = new ServidorFake(IfoodApi());
+        using var api = new ServidorHttpLocal(IfoodApi());
         Auth("IFOOD", "tok", DateTime.Now.AddDays(1));
         var estado = new FusionRuntimeState(NullLogger<FusionRuntimeState>.Instance);
         if (!conectado) estado.DisconnectFusion("teste");
@@ -352,7 +303,7 @@ public sealed class FusionTests : IDisposable
     [Fact]
     public async Task ManutencaoDoToken99Food_RenovaSemEsperarPedidos()
     {
-        using var api = new ServidorFake(Food99Api(new List<string>()));
+        using var api = new ServidorHttpLocal(Food99Api(new List<string>()));
         Auth("99FOOD", "t99-vencido", DateTime.Now.AddMinutes(-1), usercode: "loja-1", verificador: Chave);
         using var worker = new Food99TokenMaintenanceWorker(_repo,
             new Food99AuthService(new HttpClient(), _repo, Config(api.Url), NullLogger<Food99AuthService>.Instance),

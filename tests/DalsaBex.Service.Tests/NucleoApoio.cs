@@ -138,27 +138,32 @@ internal sealed class PastaDalsaBexIsolada : IDisposable
     }
 }
 
-internal sealed record RequisicaoRecebida(string Caminho, NameValueCollection Cabecalhos, byte[] Corpo);
+internal sealed record RequisicaoRecebida(string Metodo, string Caminho, string Url, NameValueCollection Cabecalhos, byte[] Corpo)
+{
+    public string Texto => Encoding.UTF8.GetString(Corpo);
+}
 
-/// <summary>Servidor HTTP em 127.0.0.1 que responde pelo caminho pedido e guarda as requisições.</summary>
+/// <summary>Servidor HTTP em 127.0.0.1 (nuvem, SEFAZ, iFood, 99Food) que guarda as requisições e responde pelo Responder do teste.</summary>
 internal sealed class ServidorHttpLocal : IDisposable
 {
     private readonly HttpListener _listener = new();
-    private readonly Func<string, (int Status, string Corpo)> _responder;
+
+    public Func<RequisicaoRecebida, (int Status, string Corpo)> Responder { get; set; }
 
     public ConcurrentQueue<RequisicaoRecebida> Recebidas { get; } = new();
 
+    /// <summary>http://127.0.0.1:porta, sem barra no fim.</summary>
     public string Url { get; }
 
-    public ServidorHttpLocal(Func<string, (int Status, string Corpo)> responder)
+    public ServidorHttpLocal(Func<RequisicaoRecebida, (int Status, string Corpo)> responder)
     {
-        _responder = responder;
+        Responder = responder;
         var livre = new TcpListener(IPAddress.Loopback, 0);
         livre.Start();
         var porta = ((IPEndPoint)livre.LocalEndpoint).Port;
         livre.Stop();
-        Url = $"http://127.0.0.1:{porta}/api";
-        _listener.Prefixes.Add($"http://127.0.0.1:{porta}/");
+        Url = $"http://127.0.0.1:{porta}";
+        _listener.Prefixes.Add(Url + "/");
         _listener.Start();
         _ = Task.Run(AtenderAsync);
     }
@@ -173,16 +178,22 @@ internal sealed class ServidorHttpLocal : IDisposable
 
             using var corpo = new MemoryStream();
             await ctx.Request.InputStream.CopyToAsync(corpo);
-            var caminho = ctx.Request.Url!.AbsolutePath;
-            Recebidas.Enqueue(new RequisicaoRecebida(caminho, ctx.Request.Headers, corpo.ToArray()));
-            var (status, texto) = _responder(caminho);
-            var bytes = Encoding.UTF8.GetBytes(texto);
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json";
+            var requisicao = new RequisicaoRecebida(
+                ctx.Request.HttpMethod, ctx.Request.Url!.AbsolutePath, ctx.Request.Url.PathAndQuery, ctx.Request.Headers, corpo.ToArray());
+            (int Status, string Corpo) resposta;
+            lock (Recebidas)
+            {
+                Recebidas.Enqueue(requisicao);
+                resposta = Responder(requisicao);
+            }
+            var bytes = Encoding.UTF8.GetBytes(resposta.Corpo);
+            ctx.Response.StatusCode = resposta.Status;
             await ctx.Response.OutputStream.WriteAsync(bytes);
             ctx.Response.Close();
         }
     }
+
+    public int Contar(string trecho) => Recebidas.Count(r => r.Url.Contains(trecho));
 
     public void Dispose() => _listener.Close();
 }
