@@ -33,7 +33,7 @@ DalsaBex__ApiUrl=$url/api DalsaBex__ApiKey=$chave \
 DalsaBex__SefazDistribuicaoUrl=$url/NFeDistribuicaoDFe/NFeDistribuicaoDFe.asmx \
 DalsaBex__SefazRecepcaoEventoUrl=$url/NFeRecepcaoEvento4/NFeRecepcaoEvento4.asmx \
 DalsaBex__IfoodApiUrl=$url DalsaBex__Food99ApiUrl=$url DalsaBex__Food99FilaUrl=$url/api/food99_fila.php \
-  dotnet "$art/bin/DalsaBex.Service/debug/DalsaBex.Service.dll" > servico.out 2>&1 &
+  dotnet "$art/bin/DalsaBex.Service/debug/DalsaBex.Service.dll" --contentRoot "$art/bin/DalsaBex.Service/debug" > servico.out 2>&1 &
 xvfb-run -a mono "$art/bin/DalsaBex.App/debug/DalsaBex.App.exe" > app.out 2>&1 &
 echo "DalsaBex ($modo) em $pasta; stand-in $url (chave $chave). Ctrl+C encerra."
 wait

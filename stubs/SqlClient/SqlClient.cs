@@ -1,6 +1,6 @@
 // Stand-in do pacote Microsoft.Data.SqlClient (SqlConnectionStringBuilder e SqlConnection),
-// compilado no DalsaBex.App porque nenhuma versão do pacote restaura para net48 aqui
-// (depende de Microsoft.Data.SqlClient.SNI). Só os membros que o App chama
+// compilado no DalsaBex.App fora do Windows porque nenhuma versão do pacote restaura para net48 aqui
+// (depende de Microsoft.Data.SqlClient.SNI); no Windows o App usa o pacote real. Só os membros que o App chama
 // (DatabaseConnectionTester, "SQL Server"); tudo é repassado ao System.Data.SqlClient do framework.
 namespace Microsoft.Data.SqlClient;
 

@@ -9,7 +9,7 @@ public class HealthMonitorServiceTests : TesteComPastaComum
         Escrever("servico.heartbeat", (DateTime.UtcNow - idade).ToString("O"));
 
     [Fact]
-    public async Task AppRegistraSeuHeartbeatEAvisaFalhaDoServicoUmaVezAteEleVoltar()
+    public async Task AppRegistraSeuHeartbeatAvisaFalhaDoServicoEDepoisTentaIniciaLoAteEleVoltar()
     {
         var monitor = new HealthMonitorService();
         await monitor.RegistrarHeartbeatAppAsync();
@@ -18,15 +18,17 @@ public class HealthMonitorServiceTests : TesteComPastaComum
 
         HeartbeatServico(TimeSpan.FromMinutes(3));
         var falha = await monitor.VerificarServiceAsync();
+        var tentativa = await monitor.VerificarServiceAsync();
         var repetida = await monitor.VerificarServiceAsync();
         HeartbeatServico(TimeSpan.Zero);
         var voltou = await monitor.VerificarServiceAsync();
         var seguinte = await monitor.VerificarServiceAsync();
 
         Assert.False(falha.Saudavel);
-        Assert.True(falha.DeveAvisar);
-        // Aqui não há serviço DalsaBex.Service para o Windows iniciar: o pedido falha.
-        Assert.Equal((false, true), (falha.ReinicioSolicitado, falha.TentouReiniciar));
+        // Primeiro aviso antes de qualquer tentativa: "continuará verificando".
+        Assert.Equal((true, false, false), (falha.DeveAvisar, falha.ReinicioSolicitado, falha.TentouReiniciar));
+        // Aqui não há serviço DalsaBex.Service para o Windows iniciar: o pedido falha e o aviso seguinte diz isso.
+        Assert.Equal((true, false, true), (tentativa.DeveAvisar, tentativa.ReinicioSolicitado, tentativa.TentouReiniciar));
         Assert.False(repetida.DeveAvisar || repetida.Saudavel || repetida.TentouReiniciar);
         Assert.True(voltou.Saudavel && voltou.Restabelecido && !voltou.DeveAvisar);
         Assert.True(seguinte.Saudavel && !seguinte.Restabelecido);

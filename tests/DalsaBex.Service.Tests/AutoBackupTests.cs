@@ -116,6 +116,37 @@ public class AutoBackupTests
         }
     }
 
+    [Fact]
+    public async Task Backup_automatico_Open_aguarda_o_cadastro_da_empresa_sem_registrar_tentativa()
+    {
+        using var pasta = new PastaDalsaBexIsolada();
+        // config.json mantido de uma instalação VallaZa anterior, com os dois backups ligados.
+        pasta.SalvarConfig(new ServiceConfig
+        {
+            PastaBackup = pasta.Temp,
+            GerarBackupBancoNesteComputador = true,
+            BackupBancoAutomatico = true,
+            CaminhoXmlNfe = pasta.Temp,
+            GerarBackupXmlNesteComputador = true,
+            BackupXmlAutomatico = true
+        });
+
+        using var servicos = PastaDalsaBexIsolada.Montar("http://127.0.0.1:1/api");
+        var servico = servicos.GetRequiredService<AutoBackupService>();
+        await servico.StartAsync(default);
+        try
+        {
+            await PastaDalsaBexIsolada.EsperarAsync(() => PastaDalsaBexIsolada.Consultar("SELECT COUNT(*) FROM AutoBackupEstado") != null);
+            await Task.Delay(2000);
+        }
+        finally
+        {
+            await servico.StopAsync(default);
+        }
+
+        Assert.Equal("0", PastaDalsaBexIsolada.Consultar("SELECT COUNT(*) FROM AutoBackupEstado"));
+    }
+
     [Theory]
     [InlineData(-40, null, true)]    // falhou há 40 min: nova tentativa
     [InlineData(-10, null, false)]   // falhou há 10 min: ainda aguarda
@@ -169,9 +200,10 @@ INSERT INTO AutoBackupEstado VALUES ('BANCO', @t, @s, @e);", estado);
     }
 
     [Theory]
-    [InlineData("PROFISSIONAL")]
-    [InlineData("GRATUITO")]
-    public async Task Backup_de_XML_so_no_plano_pago_com_as_NFe_das_subpastas(string plano)
+    [InlineData("PROFISSIONAL", true)]
+    [InlineData("PROFISSIONAL", false)]
+    [InlineData("GRATUITO", true)]
+    public async Task Backup_de_XML_so_no_plano_pago_com_as_NFe_das_subpastas_se_o_cadastro_pede(string plano, bool subpastas)
     {
         using var pasta = new PastaDalsaBexIsolada();
         using var nuvem = new ServidorHttpLocal(r => r.Caminho == "/api/status.php"
@@ -184,14 +216,17 @@ INSERT INTO AutoBackupEstado VALUES ('BANCO', @t, @s, @e);", estado);
         File.WriteAllText(Path.Combine(xml, Chave("65") + "-procNFe.xml"), "<nfeProc/>");
         File.WriteAllText(Path.Combine(xml, "nota.xml"), "<NFe><infNFe><ide><mod>55</mod></ide></infNFe></NFe>");
         File.WriteAllText(Path.Combine(xml, "configuracao.xml"), "<config/>");
-        await pasta.CadastrarOpenAsync();
+        // Como o CadastroOpenForm grava: a escolha no cadastro, o config.json sem ela.
+        await pasta.CadastrarOpenAsync(new OpenConfig
+        {
+            RazaoSocial = "Lanchonete Teste", Cnpj = PastaDalsaBexIsolada.Cnpj, PastaBackup = destino, ProcurarXmlSubpastas = subpastas
+        });
         pasta.SalvarConfig(new ServiceConfig
         {
             PastaBackup = destino,
             CaminhoXmlNfe = xml,
             GerarBackupXmlNesteComputador = true,
             BackupXmlAutomatico = true,
-            ProcurarXmlSubpastas = true,
             IncluirNFe = true,
             IncluirNFCe = false
         });
@@ -212,7 +247,7 @@ INSERT INTO AutoBackupEstado VALUES ('BANCO', @t, @s, @e);", estado);
         Assert.Matches(@"^XML_\d{4}-\d{2}-\d{2}_\d{2}-\d{2}-\d{2}\.zip$", Path.GetFileName(Assert.Single(zips)));
         using var zip = ZipFile.OpenRead(zips[0]);
         Assert.Equal(
-            new[] { "2026-12/" + Chave("55") + "-procNFe.xml", "nota.xml" },
+            subpastas ? new[] { "2026-12/" + Chave("55") + "-procNFe.xml", "nota.xml" } : ["nota.xml"],
             zip.Entries.Select(e => e.FullName).Order());
         Assert.Null(Estado("XML", "UltimoErro"));
     }

@@ -20,6 +20,7 @@ public class FilaWorkerTests
     [Theory]
     [InlineData(200, "ENVIADO", "0")]
     [InlineData(507, "PENDENTE", "1")]
+    [InlineData(0, "PENDENTE", "1")] // nuvem fora do ar: a ativação falha e o ciclo segue
     public async Task Worker_enfileira_backup_concluido_da_pasta_e_envia_para_a_nuvem(
         int respostaUpload, string statusEsperado, string tentativasEsperadas)
     {
@@ -43,7 +44,8 @@ public class FilaWorkerTests
         // Ainda sendo gravado: fica para um próximo ciclo.
         CriarZip(pasta.Temp, "gravando_agora.zip", "outro");
 
-        using var servicos = PastaDalsaBexIsolada.Montar(nuvem.Url + "/api");
+        // 0: nenhum servidor na porta 1, a conexão é recusada.
+        using var servicos = PastaDalsaBexIsolada.Montar(respostaUpload == 0 ? "http://127.0.0.1:1/api" : nuvem.Url + "/api");
         var worker = servicos.GetRequiredService<Worker>();
         await worker.StartAsync(default);
         try
@@ -61,6 +63,8 @@ public class FilaWorkerTests
         Assert.Equal("2", PastaDalsaBexIsolada.Consultar("SELECT COUNT(*) FROM ArquivosVerificados"));
         Assert.Equal(PastaDalsaBexIsolada.Cnpj, PastaDalsaBexIsolada.Consultar("SELECT Cnpj FROM EmpresaAtual"));
         Assert.Equal(statusEsperado == "ENVIADO", PastaDalsaBexIsolada.Consultar("SELECT UltimoErro FROM Backups") is null);
+        if (respostaUpload == 0)
+            return;
 
         var upload = Assert.Single(nuvem.Recebidas, r => r.Caminho == "/api/upload.php");
         var instalacao = await new InstalacaoService().ObterOuCriarAsync();

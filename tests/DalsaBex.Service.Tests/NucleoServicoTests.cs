@@ -1,10 +1,9 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 using DalsaBex.Service.Fusion;
-using Microsoft.Extensions.Hosting.Internal;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DalsaBex.Service.Tests;
 
@@ -41,12 +40,13 @@ public class NucleoServicoTests
     }
 
     [Fact]
-    public void Log_no_formato_do_PLAN_com_Fusion_em_arquivo_proprio_e_excecao_nas_linhas_seguintes()
+    public void Log_com_data_nivel_e_categoria_Fusion_em_arquivo_proprio_comandos_DFe_no_log_do_servico()
     {
         using var pasta = new PastaDalsaBexIsolada();
         using (var provider = new FileLoggerProvider())
         {
             provider.CreateLogger("DalsaBex.Service.Worker").LogInformation("Backup {Arquivo} na fila", "a.zip");
+            provider.CreateLogger(typeof(CloudCommandWorker).FullName!).LogInformation("CLOUD - comando recebido: DFe.Consultar.");
             provider.CreateLogger("DalsaBex.Service.Fusion.FusionWorker")
                 .LogError(new InvalidOperationException("falhou"), "Ciclo iFood");
         }
@@ -55,39 +55,44 @@ public class NucleoServicoTests
         var logs = Path.Combine(PastaDalsaBexIsolada.Pasta, "Logs");
         const string Data = @"^\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}\.\d{3} ";
 
-        Assert.Matches(Data + @"\[Information\] DalsaBex\.Service\.Worker: Backup a\.zip na fila$",
-            Assert.Single(File.ReadAllLines(Path.Combine(logs, $"dalsabex-{dia}.log"))));
+        // O "Log DF-e - SEFAZ" do App lê só os dalsabex-*.log.
+        var servico = File.ReadAllLines(Path.Combine(logs, $"dalsabex-{dia}.log"));
+        Assert.Matches(Data + @"\[Information\] DalsaBex\.Service\.Worker: Backup a\.zip na fila$", servico[0]);
+        Assert.EndsWith("CloudCommandWorker: CLOUD - comando recebido: DFe.Consultar.", servico[1]);
         var fusion = File.ReadAllLines(Path.Combine(logs, $"fusion-{dia}.log"));
         Assert.Matches(Data + @"\[Error\] DalsaBex\.Service\.Fusion\.FusionWorker: Ciclo iFood$", fusion[0]);
-        Assert.Equal("System.InvalidOperationException: falhou", fusion[1]);
+        Assert.Equal(["System.InvalidOperationException: falhou"], fusion[1..]);
     }
 
     [Fact]
-    public async Task Watchdog_grava_heartbeat_e_encerra_com_codigo_de_saida_quando_reinicio_pedido()
+    public async Task Servico_grava_heartbeat_e_com_cloud_reiniciar_termina_com_codigo_de_falha_para_o_Windows_reiniciar()
     {
         using var pasta = new PastaDalsaBexIsolada();
-        var estado = new FusionRuntimeState(NullLogger<FusionRuntimeState>.Instance);
-        var vida = new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance);
-        var watchdog = new HealthWatchdogService(NullLogger<HealthWatchdogService>.Instance, estado, vida);
         var heartbeat = Path.Combine(PastaDalsaBexIsolada.Pasta, "servico.heartbeat");
+        var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = pasta.Temp, RedirectStandardOutput = true };
+        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "DalsaBex.Service.dll"), "--contentRoot", AppContext.BaseDirectory })
+            psi.ArgumentList.Add(a);
+        psi.Environment["DalsaBex__ApiUrl"] = "http://127.0.0.1:1/api";
+        psi.Environment["DalsaBex__ApiKey"] = "chave-teste";
 
-        await watchdog.StartAsync(default);
+        using var servico = Process.Start(psi)!;
+        _ = servico.StandardOutput.ReadToEndAsync();
         try
         {
             await PastaDalsaBexIsolada.EsperarAsync(() => File.Exists(heartbeat));
             var batida = DateTime.Parse(File.ReadAllText(heartbeat), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             Assert.Equal(DateTimeKind.Utc, batida.Kind);
             Assert.InRange(DateTime.UtcNow - batida, TimeSpan.Zero, TimeSpan.FromMinutes(1));
-            Assert.False(vida.ApplicationStopping.IsCancellationRequested);
+            Assert.False(servico.HasExited);
 
-            estado.MarkRestartRequested();
-            await PastaDalsaBexIsolada.EsperarAsync(() => vida.ApplicationStopping.IsCancellationRequested, 10);
-            Assert.Equal(1, Environment.ExitCode);
+            // Fora do Windows o caminho C:\VallaZa\cloud.txt é um nome de arquivo na pasta atual do serviço.
+            File.WriteAllText(Path.Combine(pasta.Temp, @"C:\VallaZa\cloud.txt"), "cloud.reiniciar");
+            await servico.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
+            Assert.Equal(1, servico.ExitCode);
         }
         finally
         {
-            Environment.ExitCode = 0;
-            await watchdog.StopAsync(default);
+            if (!servico.HasExited) servico.Kill(true);
         }
     }
 }

@@ -24,6 +24,7 @@ public sealed class HealthMonitorService
         "DalsaBex");
 
     private bool _emFalha;
+    private bool _reinicioTentado;
     private DateTime _ultimoAvisoEm = DateTime.MinValue;
 
     private string ArquivoHeartbeatApp => Path.Combine(_pastaBase, "app.heartbeat");
@@ -56,19 +57,30 @@ public sealed class HealthMonitorService
         {
             resultado.Restabelecido = _emFalha;
             _emFalha = false;
+            _reinicioTentado = false;
             _ultimoAvisoEm = DateTime.MinValue;
             return resultado;
         }
 
+        // Primeiro aviso sem tentativa ("continuará verificando"); a partida do serviço vem na
+        // verificação seguinte, com o resultado no aviso; depois, uma nova tentativa a cada intervalo.
+        var primeiroAviso = !_emFalha;
         _emFalha = true;
 
-        if (DateTime.UtcNow - _ultimoAvisoEm < IntervaloEntreAvisos)
+        if (_reinicioTentado && DateTime.UtcNow - _ultimoAvisoEm < IntervaloEntreAvisos)
         {
             return resultado;
         }
 
         _ultimoAvisoEm = DateTime.UtcNow;
         resultado.DeveAvisar = true;
+
+        if (primeiroAviso)
+        {
+            return resultado;
+        }
+
+        _reinicioTentado = true;
 
         try
         {

@@ -5,12 +5,15 @@ namespace DalsaBex.Service;
 
 /// <summary>
 /// Grava o log do serviço em CommonApplicationData\VallaZa\DalsaBex\Logs:
-/// dalsabex-yyyyMMdd.log e, para as categorias do Fusion, fusion-yyyyMMdd.log.
+/// dalsabex-yyyyMMdd.log e, para as categorias do Fusion, fusion-yyyyMMdd.log. O monitor do cloud.txt
+/// (CloudCommandWorker) fica no namespace do Fusion, mas vai para o log do serviço, onde o App mostra os comandos DF-e.
 /// Linha: "yyyy-MM-dd HH:mm:ss.fff [Nivel] Categoria: mensagem", exceção nas linhas seguintes.
 /// </summary>
 public sealed class FileLoggerProvider : ILoggerProvider
 {
     private const string PrefixoFusion = "DalsaBex.Service.Fusion";
+
+    private static readonly string CategoriaComandosCloud = typeof(Fusion.CloudCommandWorker).FullName!;
 
     private readonly object _trava = new();
 
@@ -33,7 +36,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
     {
         var agora = DateTime.Now;
 
-        var nomeArquivo = categoria.StartsWith(PrefixoFusion, StringComparison.Ordinal)
+        var nomeArquivo = categoria.StartsWith(PrefixoFusion, StringComparison.Ordinal) && categoria != CategoriaComandosCloud
             ? $"fusion-{agora:yyyyMMdd}.log"
             : $"dalsabex-{agora:yyyyMMdd}.log";
 

@@ -6,8 +6,10 @@ namespace DalsaBex.Service;
 
 /// <summary>
 /// Grava servico.heartbeat a cada 30 segundos (o App avisa quando ele envelhece) e,
-/// quando o comando cloud.reiniciar foi recebido, encerra o serviço com código de saída
-/// diferente de zero para que o gerenciador de serviços do Windows o inicie de novo.
+/// quando o comando cloud.reiniciar foi recebido, encerra o processo com Environment.Exit(1).
+/// Sem informar a parada ao gerenciador de serviços do Windows, este vê o fim do processo com
+/// código 1 como falha do serviço e aplica as ações de recuperação (iniciar o serviço de novo).
+/// Parar pelo host (StopApplication) informaria uma parada normal, sem recuperação.
 /// </summary>
 public sealed class HealthWatchdogService : BackgroundService
 {
@@ -16,7 +18,6 @@ public sealed class HealthWatchdogService : BackgroundService
 
     private readonly ILogger<HealthWatchdogService> _logger;
     private readonly FusionRuntimeState _state;
-    private readonly IHostApplicationLifetime _lifetime;
 
     private readonly string _arquivoHeartbeat = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
@@ -26,12 +27,10 @@ public sealed class HealthWatchdogService : BackgroundService
 
     public HealthWatchdogService(
         ILogger<HealthWatchdogService> logger,
-        FusionRuntimeState state,
-        IHostApplicationLifetime lifetime)
+        FusionRuntimeState state)
     {
         _logger = logger;
         _state = state;
-        _lifetime = lifetime;
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -46,9 +45,7 @@ public sealed class HealthWatchdogService : BackgroundService
             {
                 _logger.LogWarning("Reinício do serviço solicitado. Encerrando para o Windows iniciar novamente.");
 
-                Environment.ExitCode = 1;
-                _lifetime.StopApplication();
-                return;
+                Environment.Exit(1);
             }
 
             if (DateTime.UtcNow - ultimoHeartbeat >= IntervaloHeartbeat)

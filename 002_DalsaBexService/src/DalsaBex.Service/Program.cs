@@ -7,7 +7,7 @@ using Microsoft.Extensions.Configuration;
 
 ModeTransitionService.VerificarEAplicar();
 
-var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args, ContentRootPath = AppContext.BaseDirectory });
+var builder = Host.CreateApplicationBuilder(args);
 
 builder.Logging.AddProvider(new FileLoggerProvider());
 
