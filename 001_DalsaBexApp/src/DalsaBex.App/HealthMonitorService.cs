@@ -24,7 +24,6 @@ public sealed class HealthMonitorService
         "DalsaBex");
 
     private bool _emFalha;
-    private bool _reinicioTentado;
     private DateTime _ultimoAvisoEm = DateTime.MinValue;
 
     private string ArquivoHeartbeatApp => Path.Combine(_pastaBase, "app.heartbeat");
@@ -57,22 +56,20 @@ public sealed class HealthMonitorService
         {
             resultado.Restabelecido = _emFalha;
             _emFalha = false;
-            _reinicioTentado = false;
             _ultimoAvisoEm = DateTime.MinValue;
             return resultado;
         }
 
-        // Primeiro aviso sem tentativa ("continuará verificando"); a partida do serviço vem na
-        // verificação seguinte, com o resultado no aviso; depois, uma nova tentativa a cada intervalo.
+        // Primeiro aviso sem tentativa ("continuará verificando") e sem contar no intervalo: a partida
+        // do serviço vem na verificação seguinte, com o resultado no aviso; depois, uma a cada intervalo.
         var primeiroAviso = !_emFalha;
         _emFalha = true;
 
-        if (_reinicioTentado && DateTime.UtcNow - _ultimoAvisoEm < IntervaloEntreAvisos)
+        if (DateTime.UtcNow - _ultimoAvisoEm < IntervaloEntreAvisos)
         {
             return resultado;
         }
 
-        _ultimoAvisoEm = DateTime.UtcNow;
         resultado.DeveAvisar = true;
 
         if (primeiroAviso)
@@ -80,7 +77,7 @@ public sealed class HealthMonitorService
             return resultado;
         }
 
-        _reinicioTentado = true;
+        _ultimoAvisoEm = DateTime.UtcNow;
 
         try
         {
