@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Windows.Forms;
 using Xunit;
 
 namespace DalsaBex.App.Tests;
@@ -134,6 +135,21 @@ public class OpenConfigServiceTests : TesteComPastaComum
 
         Assert.Null(await servico.CarregarAsync());
         Assert.Equal(conteudo != null, servico.Existe);
+    }
+
+    [Fact]
+    public async Task CadastroOpenReabertoMostraAPortaGravada()
+    {
+        await new OpenConfigService().SalvarAsync(new OpenConfig { RazaoSocial = "Loja", Cnpj = "12345678000190", TipoBanco = "MARIADB", Porta = 3307 }, "");
+
+        // Ao abrir (Shown), o formulário carrega o cadastro; salvar de novo lê a porta da tela.
+        // Sem laço de mensagens no teste: o contexto do Windows Forms não é instalado (o await não voltaria).
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        using var form = new CadastroOpenForm();
+        var privado = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        await (Task)typeof(CadastroOpenForm).GetMethod("CarregarAsync", privado)!.Invoke(form, null);
+
+        Assert.Equal(3307m, ((NumericUpDown)typeof(CadastroOpenForm).GetField("_numPorta", privado)!.GetValue(form)).Value);
     }
 }
 

@@ -197,6 +197,8 @@ INSERT INTO AutoBackupEstado VALUES ('BANCO', @t, @s, @e);", estado);
 
         Assert.Equal(executa ? 1 : 0, Directory.GetFiles(pasta.Temp, "DB_*.zip").Length);
         Assert.Equal(executa, Estado("BANCO", "UltimoSucessoEm") != sucessoAntes);
+        // A cópia temporária do SQLite não fica aberta (num pool) depois do backup.
+        Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => new FileInfo(fd).LinkTarget?.Contains("DalsaBexOpen") == true);
     }
 
     [Theory]

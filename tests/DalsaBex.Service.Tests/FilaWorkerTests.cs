@@ -101,4 +101,18 @@ public class FilaWorkerTests
         // Fica o DB enviado mais recente, o DB ainda pendente e o único XML.
         Assert.Equal(["DB_2.zip", "DB_3.zip", "XML_1.zip"], Directory.GetFiles(pasta.Temp).Select(Path.GetFileName).Order());
     }
+
+    [Fact]
+    public async Task Envio_interrompido_pela_parada_do_servico_volta_para_a_fila()
+    {
+        using var pasta = new PastaDalsaBexIsolada();
+        using var servicos = PastaDalsaBexIsolada.Montar("http://127.0.0.1:1/api");
+        var fila = servicos.GetRequiredService<FilaService>();
+        await fila.InicializarAsync();
+        await fila.AdicionarBackupAsync(new BackupItem { CaminhoArquivo = "a.zip", NomeArquivo = "a.zip", Cnpj = PastaDalsaBexIsolada.Cnpj, HashSha256 = "a", CriadoEm = DateTime.Now });
+        await fila.MarcarComoEnviandoAsync(1);
+
+        // O serviço parou aqui; no próximo ciclo o backup é enviado de novo.
+        Assert.Equal("a.zip", Assert.Single(await fila.ObterPendentesAsync()).NomeArquivo);
+    }
 }

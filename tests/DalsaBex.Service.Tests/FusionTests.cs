@@ -300,10 +300,13 @@ public sealed class FusionTests : IDisposable
         Assert.Equal(esperaChamadas ? "NOVO PEDIDO" : null, Valor("SELECT statusinterno FROM tb_ifood_orders"));
     }
 
-    [Fact]
-    public async Task ManutencaoDoToken99Food_RenovaSemEsperarPedidos()
+    [Theory]
+    [InlineData(200)]
+    [InlineData(500)] // renovação recusada: obtém um token novo
+    public async Task ManutencaoDoToken99Food_RenovaSemEsperarPedidos(int statusRenovacao)
     {
-        using var api = new ServidorHttpLocal(Food99Api(new List<string>()));
+        var food99 = Food99Api(new List<string>());
+        using var api = new ServidorHttpLocal(r => r.Url.StartsWith("/v1/auth/authtoken/refresh") && statusRenovacao != 200 ? (statusRenovacao, "") : food99(r));
         Auth("99FOOD", "t99-vencido", DateTime.Now.AddMinutes(-1), usercode: "loja-1", verificador: Chave);
         using var worker = new Food99TokenMaintenanceWorker(_repo,
             new Food99AuthService(new HttpClient(), _repo, Config(api.Url), NullLogger<Food99AuthService>.Instance),

@@ -53,7 +53,17 @@ public class ConfigService
                     config.BackupBancoAutomatico = true;
                 }
 
-                await SalvarAsync(config);
+                // Se não gravar, vale a configuração lida (e não a padrão); a detecção se repete na próxima carga.
+                try
+                {
+                    await SalvarAsync(config);
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
             }
 
             return config;

@@ -559,11 +559,12 @@ public class Form1 : Form
                 return;
             }
 
-            await MonitorarSaudeServiceAsync();
-
             await AtualizarTelaAsync();
             await AvaliarFalhaUploadLocalAsync();
             await AvaliarFalhaBackupAutomaticoAsync();
+
+            // Depois da atualização da tela, que não deve esconder a falha do serviço.
+            await MonitorarSaudeServiceAsync();
 
             await ConsultarNotificacoesAsync();
         });
@@ -595,13 +596,13 @@ public class Form1 : Form
             return;
         }
 
-        await MonitorarSaudeServiceAsync();
-
         await AtualizarTelaAsync(true);
 
         await AvaliarNotificacaoEspacoLocalAsync("ABERTURA", null);
         await AvaliarFalhaUploadLocalAsync();
         await AvaliarFalhaBackupAutomaticoAsync(true);
+
+        await MonitorarSaudeServiceAsync();
 
         await ConsultarNotificacoesAsync(true);
         _timerAtualizacao.Start();
@@ -709,6 +710,7 @@ public class Form1 : Form
                 {
                 }
                 _atualizacaoEmAndamento = false;
+                _timerAtualizacao.Start();
                 return false;
             }
 
@@ -726,6 +728,7 @@ public class Form1 : Form
             if (processo == null)
             {
                 _atualizacaoEmAndamento = false;
+                _timerAtualizacao.Start();
                 return false;
             }
 
@@ -752,10 +755,17 @@ public class Form1 : Form
         catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
             _atualizacaoEmAndamento = false;
+            _timerAtualizacao.Start();
             return false;
         }
         catch
         {
+            // O timer só foi parado se a versão nova foi encontrada.
+            if (_atualizacaoEmAndamento)
+            {
+                _timerAtualizacao.Start();
+            }
+
             _atualizacaoEmAndamento = false;
             return false;
         }
@@ -791,7 +801,8 @@ public class Form1 : Form
             }
 
             using var stream = new FileStream(caminho, FileMode.Open, FileAccess.Read, FileShare.Read);
-            return stream.ReadByte() == 'M' && stream.ReadByte() == 'Z';
+            return stream.ReadByte() == 'M' && stream.ReadByte() == 'Z' &&
+                   AssinaturaDigital.ValidaDoMesmoEditor(caminho, Application.ExecutablePath);
         }
         catch
         {
@@ -814,6 +825,14 @@ public class Form1 : Form
                 return;
             }
 
+            // Enquanto o serviço não responde, a cada verificação (e não só no aviso).
+            if (!resultado.Saudavel)
+            {
+                _lblStatus.Text = "BACKUP INTERROMPIDO";
+                _lblStatusBackup.Text = "Serviço DalsaBex não está respondendo.";
+                AtualizarTooltip("DalsaBex - BACKUP INTERROMPIDO");
+            }
+
             if (resultado.Saudavel || !resultado.DeveAvisar)
             {
                 return;
@@ -830,9 +849,6 @@ public class Form1 : Form
             _notifyIcon.BalloonTipIcon = ToolTipIcon.Error;
             _notifyIcon.ShowBalloonTip(12000);
 
-            _lblStatus.Text = "BACKUP INTERROMPIDO";
-            _lblStatusBackup.Text = "Serviço DalsaBex não está respondendo.";
-            AtualizarTooltip("DalsaBex - BACKUP INTERROMPIDO");
             CriarOuAtualizarAvisoCriticoDesktop("BACKUP INTERROMPIDO", _notifyIcon.BalloonTipText);
         }
         catch
@@ -1117,7 +1133,8 @@ public class Form1 : Form
 
     private async Task AvaliarFalhaBackupAutomaticoAsync(bool forcar = false)
     {
-        if (!forcar && DateTime.Now - _ultimaConsultaFalhaBackup < TimeSpan.FromSeconds(30))
+        // Com falha conhecida, confere a cada atualização: a tela volta o status a cada 5 s.
+        if (!forcar && !_haviaFalhaBackup && DateTime.Now - _ultimaConsultaFalhaBackup < TimeSpan.FromSeconds(30))
         {
             return;
         }
@@ -1202,6 +1219,10 @@ LIMIT 1;";
 
             _haviaFalhaBackup = true;
 
+            _lblStatus.Text = "ATENÇÃO NECESSÁRIA";
+            _lblStatusBackup.Text = "Falha no backup automático. Consulte o log.";
+            AtualizarTooltip("DalsaBex - falha no backup automático");
+
             var assinaturaFalha =
                 $"{ultimaTentativa!.Value:O}|{erro}";
 
@@ -1228,10 +1249,6 @@ LIMIT 1;";
                 erroCurto;
             _notifyIcon.BalloonTipIcon = ToolTipIcon.Error;
             _notifyIcon.ShowBalloonTip(12000);
-
-            _lblStatus.Text = "ATENÇÃO NECESSÁRIA";
-            _lblStatusBackup.Text = "Falha no backup automático. Consulte o log.";
-            AtualizarTooltip("DalsaBex - falha no backup automático");
         }
         catch
         {

@@ -238,7 +238,7 @@ WHERE Cnpj = @Cnpj
     EnviadoEm,
     UltimoErro
 FROM Backups
-WHERE Status = 'PENDENTE'
+WHERE Status IN ('PENDENTE', 'ENVIANDO') -- ENVIANDO: envio interrompido (parada do serviço ou falha ao marcar ENVIADO)
 ORDER BY Id;";
 
             await using var comando = new SqliteCommand(sql, conexao);

@@ -92,7 +92,7 @@ public sealed class OpenDatabaseBackupService
     if(!File.Exists(cfg.ArquivoBanco))throw new FileNotFoundException("Arquivo SQLite não encontrado.",cfg.ArquivoBanco);
     string destino=Path.Combine(temp,Path.GetFileName(cfg.ArquivoBanco));
     await using var origem=new SqliteConnection($"Data Source={cfg.ArquivoBanco};Mode=ReadOnly");
-    await using var copia=new SqliteConnection($"Data Source={destino}");
+    await using var copia=new SqliteConnection($"Data Source={destino};Pooling=False"); // sem pool: a cópia temporária fica fechada e a pasta pode ser apagada
     await origem.OpenAsync(ct);await copia.OpenAsync(ct);
     origem.BackupDatabase(copia);
     return Validar(destino);
@@ -102,6 +102,7 @@ public sealed class OpenDatabaseBackupService
   {
     using var p=new Process{StartInfo=psi};
     p.Start();
+    using var parar=ct.Register(()=>{try{p.Kill(true);}catch{}}); // cancelado (parada do serviço): a ferramenta não segue rodando
     var outTask=p.StandardOutput.ReadToEndAsync(ct);
     var errTask=p.StandardError.ReadToEndAsync(ct);
     await p.WaitForExitAsync(ct);
@@ -111,6 +112,7 @@ public sealed class OpenDatabaseBackupService
   private static async Task ExecutarRedirecionandoSaidaAsync(ProcessStartInfo psi,string arquivo,CancellationToken ct)
   {
     using var p=new Process{StartInfo=psi};p.Start();
+    using var parar=ct.Register(()=>{try{p.Kill(true);}catch{}});
     var err=p.StandardError.ReadToEndAsync(ct);
     await using(var fs=new FileStream(arquivo,FileMode.Create,FileAccess.Write,FileShare.None))
       await p.StandardOutput.BaseStream.CopyToAsync(fs,ct);

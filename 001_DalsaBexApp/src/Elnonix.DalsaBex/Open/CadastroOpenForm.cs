@@ -123,12 +123,13 @@ public sealed class CadastroOpenForm : Form
         _txtRazao.Text = c.RazaoSocial; _txtCnpj.Text = c.Cnpj;
         _cmbPlano.SelectedItem = c.PlanoMb == 1024 ? "1 GB" : "500 MB";
         var banco = c.TipoBanco.ToUpperInvariant() switch { "MARIADB" => "MariaDB", "POSTGRESQL" => "PostgreSQL", "SQLSERVER" => "SQL Server", "FIREBIRD" => "Firebird", "SQLITE" => "SQLite", "ACCESS" => "Access", "OUTROS" => "Outros", _ => "MySQL" };
-        _cmbBanco.SelectedItem = banco; _txtServidor.Text = c.Servidor; _numPorta.Value = Math.Clamp(c.Porta, 0, 65535); _txtBanco.Text = c.Banco; _txtUsuario.Text = c.Usuario;
+        _cmbBanco.SelectedItem = banco; _txtServidor.Text = c.Servidor; _txtBanco.Text = c.Banco; _txtUsuario.Text = c.Usuario;
         _txtArquivoBanco.Text = c.ArquivoBanco; _txtExecutavel.Text = c.ExecutavelBackup;
         _chkBackupBanco.Checked = c.BackupBancoAutomatico; _numBanco.Value = Math.Clamp(c.IntervaloHorasBanco, 1, 168); _txtPastaBackup.Text = c.PastaBackup;
         _chkXml.Checked = c.ArmazenaXml; _txtPastaXml.Text = c.PastaXml; _chkSubpastas.Checked = c.ProcurarXmlSubpastas;
         _chkNfe.Checked = c.IncluirNFe; _chkNfce.Checked = c.IncluirNFCe; _chkBackupXml.Checked = c.BackupXmlAutomatico; _numXml.Value = Math.Clamp(c.IntervaloHorasXml, 1, 168);
         AtualizarTipoBanco(); AtualizarXml();
+        _numPorta.Value = Math.Clamp(c.Porta, 0, 65535); // depois de AtualizarTipoBanco, que põe a porta padrão do tipo
     }
 
     private OpenConfig LerTela()

@@ -38,9 +38,17 @@ public sealed class Food99AuthService
         {
             if (refreshFirst)
             {
-                using var refresh = await GetJsonAsync("/v1/auth/authtoken/refresh" + query, ct);
-                if (FusionJson.L(refresh.RootElement, "errno") != 0)
-                    _logger.LogWarning("FUSION 99FOOD - renovação do auth_token recusada. errno={Errno}; errmsg={Errmsg}.", FusionJson.L(refresh.RootElement, "errno"), FusionJson.S(refresh.RootElement, "errmsg"));
+                // Renovação recusada (errno ou status HTTP): segue para obter um token novo.
+                try
+                {
+                    using var refresh = await GetJsonAsync("/v1/auth/authtoken/refresh" + query, ct);
+                    if (FusionJson.L(refresh.RootElement, "errno") != 0)
+                        _logger.LogWarning("FUSION 99FOOD - renovação do auth_token recusada. errno={Errno}; errmsg={Errmsg}.", FusionJson.L(refresh.RootElement, "errno"), FusionJson.S(refresh.RootElement, "errmsg"));
+                }
+                catch (Exception ex) when (ex is HttpRequestException or JsonException)
+                {
+                    _logger.LogWarning("FUSION 99FOOD - renovação do auth_token recusada: {Erro}", ex.Message);
+                }
             }
 
             using var doc = await GetJsonAsync("/v1/auth/authtoken/get" + query, ct);
