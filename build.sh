@@ -5,10 +5,10 @@ cd "$(dirname "$0")"
 
 bash tests/ambiente.sh
 
-dotnet build 001_DalsaBexApp/DalsaBex.App.csproj -nologo -v q
+dotnet build src/DalsaBex.App/DalsaBex.App.csproj -nologo -v q
 # Xvfb: o teste do cadastro Open cria o formulário (Windows Forms no Mono precisa de um display).
 xvfb-run -a dotnet test tests/DalsaBex.App.Tests/DalsaBex.App.Tests.csproj -nologo
 
-dotnet build 002_DalsaBexService/DalsaBex.Service.csproj -nologo -v q
+dotnet build src/DalsaBex.Service/DalsaBex.Service.csproj -nologo -v q
 dotnet build stubs/DalsaBex.Stubs.Server/DalsaBex.Stubs.Server.csproj -nologo -v q
 dotnet test tests/DalsaBex.Service.Tests/DalsaBex.Service.Tests.csproj -nologo

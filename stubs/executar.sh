@@ -12,7 +12,7 @@ pasta=${PASTA:-/tmp/dalsabex-$modo} art=${ART:-/tmp/dalsabex-art} porta=${PORTA:
 url=http://127.0.0.1:$porta
 
 bash "$raiz/tests/ambiente.sh"
-for projeto in 002_DalsaBexService/DalsaBex.Service.csproj 001_DalsaBexApp/DalsaBex.App.csproj \
+for projeto in src/DalsaBex.Service/DalsaBex.Service.csproj src/DalsaBex.App/DalsaBex.App.csproj \
                stubs/DalsaBex.Stubs.Server/DalsaBex.Stubs.Server.csproj; do
   dotnet build "$raiz/$projeto" --artifacts-path "$art" -nologo -v q
 done
