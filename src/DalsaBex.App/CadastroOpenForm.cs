@@ -241,13 +241,13 @@ public sealed class CadastroOpenForm : Form
     private void AtualizarTipoBanco()
     {
         string tipo = NormalizarTipo(_cmbBanco.Text);
-        bool file = DatabaseConnectionTester.UsaArquivoBanco(tipo);
+        bool usaArquivo = DatabaseConnectionTester.UsaArquivoBanco(tipo);
         bool suporta = DatabaseConnectionTester.SuportaBackupAutomatico(tipo);
-        _txtServidor.Enabled = !file && tipo != "OUTROS"; _numPorta.Enabled = !file && tipo != "OUTROS";
-        _txtBanco.Enabled = !file && tipo != "OUTROS"; _txtUsuario.Enabled = !file && tipo != "OUTROS"; _txtSenha.Enabled = !file && tipo != "OUTROS";
-        _txtArquivoBanco.Enabled = file; _btnArquivoBanco.Enabled = file; _txtExecutavel.Enabled = suporta && tipo != "SQLITE"; _btnExecutavel.Enabled = suporta && tipo != "SQLITE";
+        _txtServidor.Enabled = !usaArquivo && tipo != "OUTROS"; _numPorta.Enabled = !usaArquivo && tipo != "OUTROS";
+        _txtBanco.Enabled = !usaArquivo && tipo != "OUTROS"; _txtUsuario.Enabled = !usaArquivo && tipo != "OUTROS"; _txtSenha.Enabled = !usaArquivo && tipo != "OUTROS";
+        _txtArquivoBanco.Enabled = usaArquivo; _btnArquivoBanco.Enabled = usaArquivo; _txtExecutavel.Enabled = suporta && tipo != "SQLITE"; _btnExecutavel.Enabled = suporta && tipo != "SQLITE";
         _chkBackupBanco.Enabled = suporta; _numBanco.Enabled = suporta && _chkBackupBanco.Checked;
-        if (file) _numPorta.Value = 0; else { int p = DatabaseConnectionTester.PortaPadrao(tipo); if (p > 0) _numPorta.Value = p; }
+        if (usaArquivo) _numPorta.Value = 0; else { int p = DatabaseConnectionTester.PortaPadrao(tipo); if (p > 0) _numPorta.Value = p; }
         if (!suporta) _chkBackupBanco.Checked = false;
         _lblCompatibilidade.Text = suporta ? "Backup automático suportado para este banco." : "Backup automático não disponível: o ERP deverá gerar um arquivo compactado na pasta monitorada.";
         _lblCompatibilidade.ForeColor = suporta ? Color.DarkGreen : Color.DarkOrange;

@@ -56,9 +56,9 @@ public class CloudApiService
             throw new Exception($"Erro ao listar backups. HTTP {(int)resposta.StatusCode}: {conteudo}");
         }
 
-        using var root = JsonDocument.Parse(conteudo);
+        using var doc = JsonDocument.Parse(conteudo);
 
-        var raiz = root.RootElement;
+        var raiz = doc.RootElement;
 
         if (!raiz.TryGetProperty("ok", out var okElement) || !okElement.GetBoolean())
         {
@@ -187,8 +187,8 @@ public class CloudApiService
             );
         }
 
-        using var root = JsonDocument.Parse(conteudo);
-        var raiz = root.RootElement;
+        using var doc = JsonDocument.Parse(conteudo);
+        var raiz = doc.RootElement;
 
         if (!raiz.TryGetProperty("ok", out var okElement) || !okElement.GetBoolean())
         {
@@ -253,8 +253,8 @@ public class CloudApiService
     {
         if (File.Exists(ArquivoCloud))
         {
-            var apiKeyProtegida = LerPropriedadeJson(ArquivoCloud, "ApiKey", "apiKey", "api_key");
-            if (!string.IsNullOrWhiteSpace(apiKeyProtegida)) return apiKeyProtegida;
+            var apiKeyCloud = LerPropriedadeJson(ArquivoCloud, "ApiKey", "apiKey", "api_key");
+            if (!string.IsNullOrWhiteSpace(apiKeyCloud)) return apiKeyCloud;
         }
 
         var configPath =

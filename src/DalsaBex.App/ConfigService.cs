@@ -96,10 +96,10 @@ public class ConfigService
     {
         try
         {
-            const string bin = @"C:\VallaZa\WS_DataBase\MySQL";
-            var diretorioDados = Path.Combine(bin, "data", "workshop_db");
-            var mysqld = Path.Combine(bin, "bin", "mysqld.exe");
-            var mysqldump = Path.Combine(bin, "bin", "mysqldump.exe");
+            const string pastaMySql = @"C:\VallaZa\WS_DataBase\MySQL";
+            var diretorioDados = Path.Combine(pastaMySql, "data", "workshop_db");
+            var mysqld = Path.Combine(pastaMySql, "bin", "mysqld.exe");
+            var mysqldump = Path.Combine(pastaMySql, "bin", "mysqldump.exe");
 
             return Directory.Exists(diretorioDados) &&
                    File.Exists(mysqld) &&

@@ -149,7 +149,7 @@ public class Form1 : Form
             Top = 58
         };
 
-        var lblT1 = new Label
+        var lblTituloStatus = new Label
         {
             Text = "Status",
 
@@ -177,7 +177,7 @@ public class Form1 : Form
             Font = new Font("Segoe UI", 10, FontStyle.Bold)
         };
 
-        var lblT2 = new Label
+        var lblTituloEmpresa = new Label
         {
             Text = "Empresa",
 
@@ -297,7 +297,7 @@ public class Form1 : Form
             Top = 223
         };
 
-        var lblT3 = new Label
+        var lblTituloUltimoBackup = new Label
         {
             Text = "Último backup",
 
@@ -357,7 +357,7 @@ public class Form1 : Form
             Font = new Font("Segoe UI", 9, FontStyle.Bold)
         };
 
-        var lblP = new Label
+        var lblTituloPasta = new Label
         {
             Text = "Pasta monitorada",
 
@@ -444,11 +444,11 @@ public class Form1 : Form
 
         Controls.Add(subtitulo);
 
-        Controls.Add(lblT1);
+        Controls.Add(lblTituloStatus);
 
         Controls.Add(_lblStatus);
 
-        Controls.Add(lblT2);
+        Controls.Add(lblTituloEmpresa);
 
         Controls.Add(_lblCnpj);
 
@@ -458,7 +458,7 @@ public class Form1 : Form
         Controls.Add(_lblPercentualUso);
         Controls.Add(_lblEspacoDisponivel);
 
-        Controls.Add(lblT3);
+        Controls.Add(lblTituloUltimoBackup);
 
         Controls.Add(_lblUltimoBackup);
 
@@ -468,7 +468,7 @@ public class Form1 : Form
 
         Controls.Add(_lblStatusBackup);
 
-        Controls.Add(lblP);
+        Controls.Add(lblTituloPasta);
 
         Controls.Add(_lblPasta);
 

@@ -6,7 +6,7 @@ namespace DalsaBex.App;
 
 public sealed class OpenCadastroService
 {
-    private const string ApiUrl = "https://cloud.example/api";
+    private const string ApiUrlPadrao = "https://cloud.example/api";
 
     private static readonly string PastaProgramData =
         Path.Combine(
@@ -114,7 +114,7 @@ public sealed class OpenCadastroService
             }
         }
 
-        return ApiUrl;
+        return ApiUrlPadrao;
     }
 
     private static string LerApiKey()

@@ -86,10 +86,10 @@ CREATE TABLE IF NOT EXISTS tb_dfe_consultas_pontuais (id INT NOT NULL AUTO_INCRE
         await EnsureColumnAsync(cn, "tb_dfe_config", "ultima_distnsu_em", "DATETIME NULL", ct);
         await EnsureColumnAsync(cn, "tb_dfe_config", "bloqueio_sefaz_ate", "DATETIME NULL", ct);
         await EnsureColumnAsync(cn, "tb_dfe_config", "bloqueio_sefaz_motivo", "VARCHAR(255) NULL", ct);
-        await using (var fn = cn.CreateCommand())
+        await using (var consultaNsu = cn.CreateCommand())
         {
-            fn.CommandText = "SELECT IS_NULLABLE FROM information_schema.COLUMNS WHERE TABLE_SCHEMA=DATABASE() AND TABLE_NAME='tb_dfe_documentos' AND COLUMN_NAME='nsu'";
-            var nulo = await fn.ExecuteScalarAsync(ct);
+            consultaNsu.CommandText = "SELECT IS_NULLABLE FROM information_schema.COLUMNS WHERE TABLE_SCHEMA=DATABASE() AND TABLE_NAME='tb_dfe_documentos' AND COLUMN_NAME='nsu'";
+            var nulo = await consultaNsu.ExecuteScalarAsync(ct);
             if (string.Equals(Convert.ToString(nulo), "NO", StringComparison.OrdinalIgnoreCase))
             {
                 await using var alterNsu = cn.CreateCommand();
@@ -150,12 +150,12 @@ CREATE TABLE IF NOT EXISTS tb_dfe_consultas_pontuais (id INT NOT NULL AUTO_INCRE
         }
         catch (MySqlException ex) when (ex.Number == 1060) // Duplicate column name
         {
-            await using var sondaF = cn.CreateCommand();
-            sondaF.CommandText = "SELECT COUNT(*) FROM information_schema.COLUMNS WHERE TABLE_SCHEMA=DATABASE() AND TABLE_NAME=@t AND COLUMN_NAME=@c";
-            sondaF.Parameters.AddWithValue("@t", table);
-            sondaF.Parameters.AddWithValue("@c", column);
-            var n3 = Convert.ToInt32(await sondaF.ExecuteScalarAsync(ct) ?? 0);
-            if (n3 == 0) throw;
+            await using var sonda = cn.CreateCommand();
+            sonda.CommandText = "SELECT COUNT(*) FROM information_schema.COLUMNS WHERE TABLE_SCHEMA=DATABASE() AND TABLE_NAME=@t AND COLUMN_NAME=@c";
+            sonda.Parameters.AddWithValue("@t", table);
+            sonda.Parameters.AddWithValue("@c", column);
+            var existentes = Convert.ToInt32(await sonda.ExecuteScalarAsync(ct) ?? 0);
+            if (existentes == 0) throw;
         }
     }
     private static int UfCode(string uf) => uf switch
@@ -466,14 +466,14 @@ LIMIT 1";
         var manifestacaoExistente = (string?)null;
         if (!string.IsNullOrWhiteSpace(chave))
         {
-            await using (var knownByKey=cn.CreateCommand())
+            await using (var buscaPorNsu=cn.CreateCommand())
             {
-                knownByKey.Transaction=tx;
-                knownByKey.CommandText=
+                buscaPorNsu.Transaction=tx;
+                buscaPorNsu.CommandText=
                     "SELECT id FROM tb_dfe_documentos WHERE cnpj_dest=@c AND nsu=@n LIMIT 1";
-                knownByKey.Parameters.AddWithValue("@c",cnpj);
-                knownByKey.Parameters.AddWithValue("@n",nsu);
-                if(await knownByKey.ExecuteScalarAsync(ct) is null)
+                buscaPorNsu.Parameters.AddWithValue("@c",cnpj);
+                buscaPorNsu.Parameters.AddWithValue("@n",nsu);
+                if(await buscaPorNsu.ExecuteScalarAsync(ct) is null)
                 {
                     await using var attach=cn.CreateCommand();
                     attach.Transaction=tx;
@@ -604,10 +604,10 @@ LIMIT 1";
                 manifestacaoExistente=Convert.ToString(valorManifestacao);
         }
         long? id=null;
-        await using(var buscaManifestacao=cn.CreateCommand())
+        await using(var buscaDocumento=cn.CreateCommand())
         {
-            buscaManifestacao.Transaction=tx;
-            buscaManifestacao.CommandText="""
+            buscaDocumento.Transaction=tx;
+            buscaDocumento.CommandText="""
                 SELECT id
                 FROM tb_dfe_documentos
                 WHERE cnpj_dest=@c
@@ -619,10 +619,10 @@ LIMIT 1";
                   id DESC
                 LIMIT 1
                 """;
-            buscaManifestacao.Parameters.AddWithValue("@c",cnpj);
-            buscaManifestacao.Parameters.AddWithValue("@ch",chave);
-            buscaManifestacao.Parameters.AddWithValue("@s",schema);
-            if(await buscaManifestacao.ExecuteScalarAsync(ct) is {} valorId
+            buscaDocumento.Parameters.AddWithValue("@c",cnpj);
+            buscaDocumento.Parameters.AddWithValue("@ch",chave);
+            buscaDocumento.Parameters.AddWithValue("@s",schema);
+            if(await buscaDocumento.ExecuteScalarAsync(ct) is {} valorId
                &&valorId is not DBNull)
                 id=Convert.ToInt64(valorId);
         }
