@@ -29,7 +29,7 @@ public class CloudApiService
     {
         var apiKey = LerApiKey();
         var credencial = LerCredencialInstalacao();
-        var req = new HttpRequestMessage(metodo, url)
+        return new HttpRequestMessage(metodo, url)
         {
             Headers =
             {
@@ -39,8 +39,6 @@ public class CloudApiService
                 { "X-VALLAZA-INSTALL-TOKEN", credencial.TokenInstalacao }
             }
         };
-
-        return req;
     }
 
     public async Task<CloudStorageInfo> ListarBackupsAsync(string cnpj, bool somenteResumo = false)

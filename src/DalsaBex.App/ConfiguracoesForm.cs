@@ -230,7 +230,7 @@ public class ConfiguracoesForm : Form
                     }
                     else
                     {
-                        l.Text = $"Plano atual: GRATUITO - Backup XML disponível nos planos pagos.";
+                        l.Text = "Plano atual: GRATUITO - Backup XML disponível nos planos pagos.";
                         l.ForeColor = Color.DimGray;
                     }
                     break;

@@ -113,7 +113,7 @@ public class Form1 : Form
         _openConfigService = new OpenConfigService();
         _modoAtual = _modoInstalacaoService.Detectar();
 
-        Text = _modoAtual == ModoDalsaBex.Open ? "DalsaBex Open - Versão 1.4.4" : "DalsaBex - Versão 1.4.4";
+        Text = _modoAtual == ModoDalsaBex.Open ? $"DalsaBex Open - Versão {VersaoApp}" : $"DalsaBex - Versão {VersaoApp}";
 
         StartPosition = FormStartPosition.CenterScreen;
 
@@ -1450,8 +1450,6 @@ LIMIT 1;";
     {
         ShowInTaskbar = false; // no Mono, mudar ShowInTaskbar depois do Hide recria a janela visível
         Hide();
-
-        ShowInTaskbar = false;
     }
 
     private void Form1_FormClosing(object? sender, FormClosingEventArgs e)

@@ -32,8 +32,7 @@ public class FilaService
 
     private string ObterConnectionString()
     {
-        string caminhoBanco = ObterCaminhoBanco();
-        return $"Data Source={caminhoBanco}";
+        return $"Data Source={ObterCaminhoBanco()}";
     }
 
     public async Task InicializarAsync()

@@ -463,7 +463,7 @@ LIMIT 1";
         await using var tx = await cn.BeginTransactionAsync(ct);
 
         // Preserva a manifestação já registrada para a mesma chave/empresa.
-        var manifestacaoExistente = (string?)null;
+        string? manifestacaoExistente = null;
         if (!string.IsNullOrWhiteSpace(chave))
         {
             await using (var buscaPorNsu=cn.CreateCommand())

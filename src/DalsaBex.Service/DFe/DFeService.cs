@@ -189,7 +189,7 @@ public sealed class DFeService
     {
         var raw=await _sefaz.DistribuirAsync(cfg,ult,null,ct);
         var (root,cstat,motivo,ultF,maxF)=ParseRet(raw);
-        if(cstat is not(137 or 138)) { var cstatForException=cstat; throw new DFeSefazException(cstatForException,motivo,ultF,maxF,raw); }
+        if(cstat is not(137 or 138)) throw new DFeSefazException(cstat,motivo,ultF,maxF,raw);
 
         int c=0;
         var schema="";
@@ -221,7 +221,7 @@ public sealed class DFeService
     private async Task<DFeSefazResult> ProcessarRespostaPontualAsync(DFeConfig cfg,string raw,string? chave,string operacao,CancellationToken ct)
     {
         var (root,cstat,motivo,ultF,maxF)=ParseRet(raw);
-        if(cstat is not(137 or 138)) { var cstatForException=cstat; throw new DFeSefazException(cstatForException,motivo,ultF,maxF,raw); }
+        if(cstat is not(137 or 138)) throw new DFeSefazException(cstat,motivo,ultF,maxF,raw);
 
         var count=0;
         var schema="";

@@ -112,25 +112,24 @@ public sealed class CloudCommandWorker : BackgroundService
     /// </summary>
     private ComandoPendente TryTakeCommand()
     {
-        const string caminhoCloud = CommandFile;
 
-        if (!File.Exists(caminhoCloud))
+        if (!File.Exists(CommandFile))
             return null;
 
-        var caminhoTrabalho = caminhoCloud + $".processing.{DateTime.UtcNow:yyyyMMddTHHmmssfffZ}.{Guid.NewGuid():N}";
+        var caminhoTrabalho = CommandFile + $".processing.{DateTime.UtcNow:yyyyMMddTHHmmssfffZ}.{Guid.NewGuid():N}";
 
         try
         {
-            File.Move(caminhoCloud, caminhoTrabalho);
+            File.Move(CommandFile, caminhoTrabalho);
         }
         catch (IOException)
         {
-            AvisarFilaDemorada(caminhoCloud);
+            AvisarFilaDemorada(CommandFile);
             return null;
         }
         catch (UnauthorizedAccessException)
         {
-            AvisarFilaDemorada(caminhoCloud);
+            AvisarFilaDemorada(CommandFile);
             return null;
         }
 
@@ -183,13 +182,12 @@ public sealed class CloudCommandWorker : BackgroundService
     {
         try
         {
-            var caminhoCloud = CommandFile;
-            var pasta = Path.GetDirectoryName(caminhoCloud);
+            var pasta = Path.GetDirectoryName(CommandFile);
 
             if (string.IsNullOrEmpty(pasta) || !Directory.Exists(pasta))
                 return;
 
-            var padrao = Path.GetFileName(caminhoCloud) + ".processing.*";
+            var padrao = Path.GetFileName(CommandFile) + ".processing.*";
             var arquivos = Directory.GetFiles(pasta, padrao);
 
             if (arquivos.Length == 0)

@@ -13,10 +13,10 @@ public sealed class FusionRepository
     public FusionRepository(ILogger<FusionRepository> logger)
     {
         _logger = logger;
-        _connectionString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=C:\\VallaZa\\WS_DataBase\\MySQL\\data\\workshop_db\\1_dbFusion.mdb;Persist Security Info=False;";
+        _connectionString = $"Provider=Microsoft.Jet.OLEDB.4.0;Data Source={FusionOptions.DatabasePath};Persist Security Info=False;";
     }
 
-    public bool DatabaseExists => File.Exists("C:\\VallaZa\\WS_DataBase\\MySQL\\data\\workshop_db\\1_dbFusion.mdb");
+    public bool DatabaseExists => File.Exists(FusionOptions.DatabasePath);
 
     private OleDbConnection Open()
     {

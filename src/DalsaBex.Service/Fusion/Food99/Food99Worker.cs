@@ -31,7 +31,7 @@ public sealed class Food99Worker
                 return;
             }
 
-            var token = await _auth.EnsureTokenAsync(auth, ct);
+            await _auth.EnsureTokenAsync(auth, ct);
             using var queueDoc = await _queue.GetPendingAsync(auth.QueueKey, ct);
             if (queueDoc is null) return;
 
