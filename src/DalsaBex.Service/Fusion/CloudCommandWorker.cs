@@ -112,7 +112,6 @@ public sealed class CloudCommandWorker : BackgroundService
     /// </summary>
     private ComandoPendente TryTakeCommand()
     {
-
         if (!File.Exists(CommandFile))
             return null;
 
